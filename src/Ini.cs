@@ -1,0 +1,55 @@
+namespace VelreVex;
+
+internal class Ini
+{
+    private readonly string path;
+    private readonly List<string> lines;
+
+    public Ini(string path)
+    {
+        this.path = path;
+        lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : [];
+    }
+
+    public string? Get(string key)
+    {
+        foreach (string line in lines)
+        {
+            int eq = line.IndexOf('=');
+            if (eq > 0 && line[..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
+                return line[(eq + 1)..].Trim();
+        }
+        return null;
+    }
+
+    public void Set(string section, string key, string value)
+    {
+        key = key.ToLowerInvariant();
+        for (int i = 0; i < lines.Count; i++)
+        {
+            int eq = lines[i].IndexOf('=');
+            if (eq > 0 && lines[i][..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
+            {
+                lines[i] = key + " = " + value;
+                return;
+            }
+        }
+        int header = lines.FindIndex(l => l.Trim().Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase));
+        if (header < 0)
+        {
+            if (lines.Count > 0 && lines[^1].Trim() != "") lines.Add("");
+            lines.Add("[" + section + "]");
+            lines.Add(key + " = " + value);
+            return;
+        }
+        int at = header + 1;
+        while (at < lines.Count && !lines[at].TrimStart().StartsWith('[') && lines[at].Trim() != "") at++;
+        lines.Insert(at, key + " = " + value);
+    }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllLines(path, lines);
+    }
+}
