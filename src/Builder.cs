@@ -6,6 +6,11 @@ internal class Builder
     public Action<string>? Status;
     public Action<int>? Percent;
     public Action<string>? Log;
+    // SKELETON (issue 4)
+    public string? InputName, InputProblem;
+    public static bool KeysNeeded(string baseGame, string dlc, string firmware) => true;
+    public static bool FirmwareFound(string path) => Directory.Exists(path);
+    public static void CleanupBuildFiles(string target) { }
 
     static readonly Dictionary<string, (string label, int weight)> Steps = new()
     {

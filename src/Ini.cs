@@ -47,6 +47,9 @@ internal class Ini
         lines.Insert(at, key + " = " + value);
     }
 
+    // SKELETON (issue 5)
+    public void SetDefault(string section, string key, string value, bool changed) { if (changed) Set(section, key, value); }
+
     public void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -59,7 +59,7 @@ internal partial class MainForm : Form
             var builder = new Builder
             {
                 Status = text => { status.Text = $"{text} · elapsed {FormatElapsed(elapsedWatch.Elapsed)}"; },
-                Percent = percent => progressBar.Value = percent,
+                Percent = percent => progress.Value = percent,
                 Log = line => { log.AppendText(line + Environment.NewLine); }
             };
             string? error;

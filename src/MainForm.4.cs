@@ -701,11 +701,10 @@ internal partial class MainForm : Form
             Show(padTabs[(padIndex + ((pressed & 0x200) != 0 ? 1 : -1) + padTabs.Count) % padTabs.Count]);
             return;
         }
-        // Bit 0x10 starts the game only when the play button is enabled and nothing is running;
-        // the returned task is not awaited.
+        // Bit 0x10 starts the game only when the play button is enabled and nothing is running.
         if ((pressed & 0x0010) != 0 && playButton.Enabled && cancel == null)
         {
-            _ = Play();
+            Play();
             return;
         }
         // Remaining presses go to the open page or to the sidebar, depending on padInPage.

@@ -21,7 +21,7 @@ internal partial class MainForm : Form
     /// in KeyNames. KeyGroup finds an entry by key and uses the same index into keyButtons and
     /// padButtons, so this order must stay aligned with those arrays.
     /// </summary>
-    static readonly (string Key, string Label, string StickDir)[] Actions =
+    static readonly (string file, string label, string board)[] Actions =
     {
         ("LSTICK_UP", "Move forward", "w"), ("LSTICK_LEFT", "Move left", "a"),
         ("LSTICK_DOWN", "Move back", "s"), ("LSTICK_RIGHT", "Move right", "d"),
@@ -232,8 +232,8 @@ internal partial class MainForm : Form
         {
             // Every key passed in must exist in Actions. A missing key gives -1, and indexing
             // Actions with it throws.
-            int index = Array.FindIndex(Actions, x => x.Key == key);
-            Label label = Theme.Label(Actions[index].Label, 10f, false, FontStyle.Regular);
+            int index = Array.FindIndex(Actions, x => x.file == key);
+            Label label = Theme.Label(Actions[index].label, 10f, false, FontStyle.Regular);
             label.Margin = new Padding(0, 11, 16, 0);
             label.MinimumSize = new Size(150, 0);
             table.Controls.Add(label, 0, row);

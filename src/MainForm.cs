@@ -203,6 +203,14 @@ partial class MainForm : Form
         // Scans Actions in order, so rows appear in Actions order rather than in the order of the
         // group's list. A group that matches no action returns a zero-height panel, so its table
         // cell is filled without taking space.
+        // A label in a binding row, lowered to the middle of the buttons beside it.
+        void addLabel(FlowLayoutPanel line, string text)
+        {
+            var label = Theme.Label(text, 10f, false, FontStyle.Regular);
+            label.Margin = new Padding(0, 11, 8, 0);
+            label.MinimumSize = new Size(text.Trim() == "/" ? 0 : 150, 0);
+            line.Controls.Add(label);
+        }
         Control group(int g)
         {
             var box = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Card, Margin = new Padding(0, 0, 0, 10) };
@@ -434,12 +442,12 @@ partial class MainForm : Form
         // type throws InvalidCastException here.
         foreach (var b in new[] { heroPlay, heroSetup, heroFolder }) { b.BackColor = Color.Transparent; ((RoundButton)b).Radius = 12; }
         hero.Controls.AddRange(new Control[] { heroText, heroChips, heroPlay, heroSetup, heroFolder });
-        // Place runs again whenever the hero resizes, a chip is added or a hero button is shown or
+        // AdaptHero runs again whenever the hero resizes, a chip is added or a hero button is shown or
         // hidden, so the hero layout follows each of these changes.
-        hero.Resize += (_, _) => Place();
-        heroChips.ControlAdded += (_, _) => Place();
+        hero.Resize += (_, _) => AdaptHero();
+        heroChips.ControlAdded += (_, _) => AdaptHero();
         foreach (var b in new[] { heroPlay, heroSetup, heroFolder })
-            b.VisibleChanged += (_, _) => Place();
+            b.VisibleChanged += (_, _) => AdaptHero();
         var below = new Surface { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(28, 24, 28, 20), BackColor = Theme.Back };
         teamTitle.Dock = DockStyle.Top; teamTitle.Padding = new Padding(2, 0, 0, 12);
         below.Controls.Add(teamRow);
