@@ -1,13 +1,36 @@
-using System.Reflection;
-
 namespace VelreVex.Tests;
 
-/// <summary>The console modes' checks of their inputs, as the program itself runs them.</summary>
+/// <summary>The console modes, run as the parent process runs them.</summary>
 public class ProgramTests
 {
-    static int Main(params string[] args) =>
-        (int)typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [args])!;
+    [Theory]
+    [InlineData("--game missing.xci", "The base game (.xci, .nsp, or .nup) given with --game was not found.")]
+    [InlineData("--game game.iso", "The base game must be an .xci, .nsp, or .nup file.")]
+    [InlineData("--game game.xci", "wrong-input update An .xci or .nsp base game needs its 4.0.0 update (.nsp).")]
+    [InlineData("--game game.nup --update update.nsp", "wrong-input update The NUP package already supplies the game update")]
+    [InlineData("--game game.nup --firmware fw", "wrong-input firmware Reading the firmware needs prod.keys")]
+    [InlineData("--game game.xci --update update.nsp", "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC.")]
+    [InlineData("--game game.xci --update update.nsp --keys prod.keys --dlc missing.nsp", "The DLC file given with --dlc was not found.")]
+    [InlineData("--game game.xci --update update.nsp --keys prod.keys --firmware prod.keys", "wrong-input firmware That file is not a .zip")]
+    public void PrepareNamesTheWrongInput(string args, string message)
+    {
+        var folder = Launcher.TempFolder();
+        foreach (var file in new[] { "game.iso", "game.xci", "game.nup", "update.nsp", "prod.keys" })
+            File.WriteAllText(Path.Combine(folder, file), "");
+        Directory.CreateDirectory(Path.Combine(folder, "fw"));
+        var words = args.Split(' ').Select((w, i) => i % 2 == 1 ? Path.Combine(folder, w) : w);
+        var (code, _, error) = Launcher.Run(["--prepare", .. words, "--target", folder]);
+        Assert.Equal(1, code);
+        Assert.StartsWith(message, error.Trim());
+        Assert.Single(error.Trim().Split('\n'));
+    }
 
     [Fact]
-    public void PlayWithoutTargetFails() => Assert.Equal(1, Main("--play"));
+    public void PlayNeedsABuiltTarget()
+    {
+        Assert.Equal((1, "The --target installation folder is required."), Short(Launcher.Run("--play")));
+        Assert.Equal((1, "The PokiNative game executable was not found. Run setup first."), Short(Launcher.Run("--play", "--target", Launcher.TempFolder())));
+
+        static (int, string) Short((int Code, string Out, string Error) run) => (run.Code, run.Error.Trim());
+    }
 }
