@@ -6,11 +6,29 @@ internal class Builder
     public Action<string>? Status;
     public Action<int>? Percent;
     public Action<string>? Log;
-    // SKELETON (issue 4)
+    /// <summary>The input a failed build names as at fault ("base", "update", "keys", "dlc",
+    /// "firmware") and why, from setup_build.py's "ERROR wrong-input &lt;input&gt; &lt;reason&gt;" line.</summary>
     public string? InputName, InputProblem;
-    public static bool KeysNeeded(string baseGame, string dlc, string firmware) => true;
-    public static bool FirmwareFound(string path) => Directory.Exists(path);
-    public static void CleanupBuildFiles(string target) { }
+
+    /// <summary>A .nup alone carries its own keys; any other base, a DLC or the firmware needs prod.keys.</summary>
+    public static bool KeysNeeded(string baseGame, string dlc, string firmware) =>
+        !baseGame.EndsWith(".nup", StringComparison.OrdinalIgnoreCase) || dlc != "" || firmware != "";
+
+    /// <summary>The firmware is a folder of system NCA files or an existing .zip of one.</summary>
+    public static bool FirmwareFound(string path) =>
+        Directory.Exists(path) || File.Exists(path) && path.EndsWith(".zip", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Removes what only a build needs: the copied compiler and tools, the game code's
+    /// sources, the generated C and the objects (with the step stamps, so a rebuild makes them
+    /// again). The game, its data, settings, saves and shader caches are all elsewhere.</summary>
+    public static void CleanupBuildFiles(string target)
+    {
+        foreach (var dir in new[] { "toolchain", "src", "gen", "obj" })
+        {
+            var path = Path.Combine(Root(target), "build", dir);
+            if (Directory.Exists(path)) Directory.Delete(path, recursive: true);
+        }
+    }
 
     static readonly Dictionary<string, (string label, int weight)> Steps = new()
     {
@@ -148,6 +166,8 @@ internal class Builder
                     break; // PERCENT is the tools' private protocol: not written to the log
                 case "LOG": L(line.Length > 4 ? line[4..] : ""); break;
                 case "DONE": done = line[5..]; L(line); break;
+                case "ERROR" when parts is [_, "wrong-input", var name, var reason]: // names the input at fault
+                    (InputName, InputProblem) = (name, reason); goto case "ERROR";
                 case "ERROR": error = line[6..]; L(line); break;
                 default: L(line); break;
             }

@@ -47,8 +47,15 @@ internal class Ini
         lines.Insert(at, key + " = " + value);
     }
 
-    // SKELETON (issue 5)
-    public void SetDefault(string section, string key, string value, bool changed) { if (changed) Set(section, key, value); }
+    /// <summary>Like Set for a changed value; an unchanged one leaves no line, so the file holds
+    /// only what differs from the game's defaults.</summary>
+    public void SetDefault(string section, string key, string value, bool changed)
+    {
+        if (changed)
+            Set(section, key, value);
+        else
+            lines.RemoveAll(l => l.IndexOf('=') is > 0 and var eq && l[..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase));
+    }
 
     public void Save()
     {

@@ -550,6 +550,7 @@ internal partial class MainForm : Form
                 Path.GetDirectoryName(Builder.Exe(targetBox.Text))!,
                 message => dlssNote.Text = message);
             // Both notes are refreshed because FgStatus also checks for nvngx_dlss.dll.
+            dlssDownloading = false;
             DlssStatus();
             FgStatus();
             settingsNote.Text = result + " Choose DLAA or DLSS above and save settings to use it.";

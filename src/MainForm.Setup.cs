@@ -1,4 +1,3 @@
-// SKELETON (issue 4): to be replaced by the real Setup page.
 namespace VelreVex;
 
 /// <summary>The files and folders one build takes.</summary>
@@ -6,6 +5,106 @@ record Inputs(string Base, string Update, string Dlc, string Keys, string Target
 
 partial class MainForm
 {
-    Control SetupPage() => new Panel();
-    string? CheckInputs() => null;
+    /// <summary>The user's files and the target folder, each with a Browse button, then the build's
+    /// buttons, its progress and status, and the log behind "Show details".</summary>
+    Control SetupPage()
+    {
+        var page = new Panel { BackColor = Theme.Back };
+        var files = Grid(3);
+        files.BackColor = Theme.Card;
+        files.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        files.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        files.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        // One row per path box: its name, the box and a Browse button that fills it.
+        void Row(string name, TextBox box, string cue, Action<Button> browse)
+        {
+            var label = Theme.Label(name, 10f);
+            label.Margin = new Padding(0, 10, 16, 0);
+            box.Dock = DockStyle.Fill;
+            box.Margin = new Padding(0, 6, 8, 6);
+            box.PlaceholderText = cue;
+            var button = Theme.Button("Browse…", false, "\uE8B7");
+            button.Click += (_, _) => browse(button);
+            files.Controls.AddRange([label, box, button]);
+        }
+        // The dialogs fill the box only when the user picked something.
+        void PickFile(TextBox box, string filter)
+        {
+            using OpenFileDialog dialog = new() { Filter = filter };
+            if (dialog.ShowDialog(this) == DialogResult.OK) box.Text = dialog.FileName;
+        }
+        void PickFolder(TextBox box, string description)
+        {
+            using FolderBrowserDialog dialog = new() { Description = description, UseDescriptionForTitle = true };
+            if (dialog.ShowDialog(this) == DialogResult.OK) box.Text = dialog.SelectedPath;
+        }
+        // The firmware may be either, so its Browse button asks which.
+        var firmwareMenu = new ContextMenuStrip();
+        firmwareMenu.Items.Add("A folder of system NCA files…", null,
+            (_, _) => PickFolder(firmwareBox, "The folder of your console's system NCA files"));
+        firmwareMenu.Items.Add("A .zip of them…", null, (_, _) => PickFile(firmwareBox, "Firmware archive|*.zip"));
+
+        Row("Base game", baseBox, "Scarlet or Violet: .xci, .nsp or .nup",
+            _ => PickFile(baseBox, "Base game|*.xci;*.nsp;*.nup|All files|*.*"));
+        Row("Update 4.0.0", updateBox, "The 4.0.0 update (.nsp); leave empty for a .nup",
+            _ => PickFile(updateBox, "Update|*.nsp|All files|*.*"));
+        Row("DLC (optional)", dlcBox, "The DLC (.nsp)", _ => PickFile(dlcBox, "DLC|*.nsp|All files|*.*"));
+        Row("prod.keys", keysBox, "Your console's prod.keys (not needed for a .nup alone)",
+            _ => PickFile(keysBox, "Keys|*.keys|All files|*.*"));
+        Row("Firmware (optional)", firmwareBox, "A folder or .zip of system NCA files, for the console's fonts",
+            button => firmwareMenu.Show(button, new Point(0, button.Height)));
+        Row("Target folder", targetBox, "Where the PC version goes (about 30 GB)",
+            _ => PickFolder(targetBox, "The folder the PC version is built in"));
+
+        var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Card, WrapContents = true };
+        buttons.Controls.AddRange([buildButton, repairButton, cancelButton, playButton]);
+        progress.Height = 8;
+        progress.Margin = new Padding(0, 12, 0, 8);
+        // The elapsed label sits beside the status on one line.
+        var statusLine = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Card, WrapContents = true };
+        status.MaximumSize = new Size(760, 0);
+        statusLine.Controls.AddRange([status, elapsedStatus]);
+        // The log is docked above the page's bottom rather than filling it, so the page can scroll.
+        log.Dock = DockStyle.Top;
+        log.Height = 300;
+
+        // Docked controls added later sit higher, so the header is added last.
+        page.Controls.Add(log);
+        page.Controls.Add(Spacer(14));
+        page.Controls.Add(CardOf(buttons, progress, statusLine, details));
+        page.Controls.Add(Spacer(14));
+        page.Controls.Add(CardOf(files));
+        page.Controls.Add(Header("Setup",
+            "Build the PC version from your own game files. Your files are only read; the build goes into the target folder."));
+        return page;
+    }
+
+    /// <summary>The Setup page's check before a build: the rules and messages of Program.Prepare,
+    /// in its order, giving the first problem or null.</summary>
+    string? CheckInputs()
+    {
+        var (game, update, dlc, keys, firmware) = (baseBox.Text, updateBox.Text, dlcBox.Text, keysBox.Text, firmwareBox.Text);
+        if (!File.Exists(game))
+            return "The base game (.xci, .nsp, or .nup) given with --game was not found.";
+        var package = game.EndsWith(".nup", StringComparison.OrdinalIgnoreCase);
+        if (!package && !game.EndsWith(".nsp", StringComparison.OrdinalIgnoreCase) && !game.EndsWith(".xci", StringComparison.OrdinalIgnoreCase))
+            return "The base game must be an .xci, .nsp, or .nup file.";
+        if (package && update != "")
+            return "The NUP package already supplies the game update; do not select a separate update.";
+        if (!package && !File.Exists(update))
+            return update == "" ? "An .xci or .nsp base game needs its 4.0.0 update (.nsp)."
+                : "The update (.nsp) given with --update was not found.";
+        if (keys == "" && package && dlc == "" && firmware != "")
+            return "Reading the firmware needs prod.keys, which a .nup alone does not: leave the firmware out to play with the free fonts, or give your prod.keys too.";
+        if ((keys != "" || Builder.KeysNeeded(game, dlc, firmware)) && !File.Exists(keys))
+            return keys == "" ? "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC."
+                : "The prod.keys given with --keys was not found.";
+        if (dlc != "" && !File.Exists(dlc))
+            return "The DLC file given with --dlc was not found.";
+        if (firmware != "" && !Builder.FirmwareFound(firmware))
+            return File.Exists(firmware)
+                ? "That file is not a .zip: choose a folder of your console's system NCA files or a .zip of one."
+                : "The firmware given with --firmware was not found: choose a folder of your console's system NCA files or a .zip of one.";
+        return targetBox.Text == "" ? "No target folder." : null;
+    }
 }

@@ -1,0 +1,71 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace VelreVex.Tests;
+
+/// <summary>The Update page against the stand-in mirror's release feed, and the swap of the running launcher.</summary>
+public class UpdateTests
+{
+    [Fact]
+    public async Task CheckShowsTheNewerReleaseAndItsNotes()
+    {
+        Mirror.Ensure();
+        using var form = new MainForm(false, "Update");
+        await (Task)typeof(MainForm).GetMethod("CheckUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [])!;
+        // The build publishes the next patch version as the feed's release.
+        var next = new Version(Program.Current.Major, Program.Current.Minor, Program.Current.Build + 1);
+        Assert.Equal($"Version {next.ToString(3)} is available.", Field<Label>(form, "updateStatus").Text);
+        Assert.True(Field<Button>(form, "installUpdate").Visible);
+        Assert.StartsWith("Launcher " + next.ToString(3), Field<TextBox>(form, "notes").Text);
+    }
+
+    /// <summary>A tag carries three parts while the assembly's version has four.</summary>
+    [Theory]
+    [InlineData("1.0.1", true)]
+    [InlineData("1.1", true)]
+    [InlineData("1.0.0", false)]
+    [InlineData("0.9.9", false)]
+    public void NewerComparesTheTagWithTheRunningVersion(string tag, bool newer) =>
+        Assert.Equal(newer, Updater.Newer(new(Version.Parse(tag), "", "")));
+
+    [Fact]
+    public void InstallReplacesTheLauncherStartsItUpdatedAndItRemovesTheOld()
+    {
+        Mirror.Ensure();
+        var home = Launcher.TempFolder();
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        // A launcher of its own with what it needs beside it, run as a domain's entry assembly so
+        // that it is the running launcher (Environment.ProcessPath) there.
+        var folder = Launcher.TempFolder();
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        var exe = Path.Combine(folder, "VelreVex.exe");
+        var domain = AppDomain.CreateDomain("launcher", null, new AppDomainSetup { ApplicationBase = AppContext.BaseDirectory });
+        domain.ExecuteAssembly(exe, ["--play"]);
+        domain.DoCallBack(Install);
+
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Mirror.Repository, "stubs", "mirror", "releases", "VelreVex.exe")), File.ReadAllBytes(exe));
+        Process? started = null;
+        for (var i = 0; i < 100 && (started == null || File.Exists(exe + ".old")); i++, Thread.Sleep(100))
+            started ??= Process.GetProcesses().FirstOrDefault(p => CommandLine(p).Contains(exe));
+        try
+        {
+            Assert.NotNull(started);
+            Assert.EndsWith(exe + "\0--updated\0", CommandLine(started));
+            Assert.False(File.Exists(exe + ".old"));
+        }
+        finally { started?.Kill(); }
+
+        static string CommandLine(Process p)
+        {
+            try { return File.ReadAllText($"/proc/{p.Id}/cmdline"); }
+            catch { return ""; }
+        }
+    }
+
+    static void Install() =>
+        Updater.Install(new(new Version(9, 9, 9), "", "http://127.0.0.1:8765/releases/VelreVex.exe"), CancellationToken.None).GetAwaiter().GetResult();
+
+    static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+}
