@@ -172,6 +172,7 @@ internal class Builder
                 default: L(line); break;
             }
         }
+        cancel.ThrowIfCancellationRequested(); // killed, its output ended early: a stop, not a failed build
         await p.WaitForExitAsync(cancel);
         var err = await errTask;
         if (err.Trim() != "") L(err);

@@ -164,15 +164,12 @@ partial class MainForm
         var cleanupTitle = Theme.Label("Free disk space", 11f, false, FontStyle.Bold);
         var cleanupNote = Theme.Label("Removes what only the build needs: generated C, intermediate objects, copied compiler and tool files, and build source files. "
             + "The game, its data, settings, saves and shader caches stay. A later Rebuild takes longer, since those files are made again.", 9.5f, true);
+        // Not docked: a wrapping note sizes itself in a flow, as in the help card on Home.
         cleanupNote.MaximumSize = new Size(720, 0);
-        cleanupNote.Padding = new Padding(0, 6, 0, 12);
-        var cleanupRow = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Card };
-        cleanupRow.Controls.Add(cleanupButton);
-        foreach (var c in new Control[] { cleanupRow, cleanupNote, cleanupTitle })
-        {
-            c.Dock = DockStyle.Top;
-            cleanupCard.Controls.Add(c);
-        }
+        cleanupNote.Margin = new Padding(0, 6, 0, 12);
+        var cleanupBody = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Card };
+        cleanupBody.Controls.AddRange([cleanupTitle, cleanupNote, cleanupButton]);
+        cleanupCard.Controls.Add(cleanupBody);
 
         Fill(colour, Colours);
         var colours = Grid(2);

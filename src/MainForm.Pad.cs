@@ -143,34 +143,32 @@ internal partial class MainForm
             }
         }
         Walk(page);
-        return [.. found.OrderBy(c => PadBounds(c).Top).ThenBy(c => PadBounds(c).Left)];
+        return [.. found.OrderBy(c => PadBounds(c).Top + PadBounds(c).Height / 2).ThenBy(c => PadBounds(c).Left)];
     }
 
     static Rectangle PadBounds(Control control) => control.RectangleToScreen(control.ClientRectangle);
 
-    /// <summary>The nearest control lying wholly past the focused one in the direction pressed; a
-    /// sideways offset counts double, so a move keeps to its row or column. Null when none lies there.</summary>
+    /// <summary>The control the pressed direction leads to, among those lying wholly past the focused one:
+    /// Up and Down go to the nearest row below or above, to the control in it most in line; Left and Right
+    /// stay in the focused one's row and go to the nearest. Null when none lies that way.</summary>
     static Control? PadNext(Control focus, List<Control> controls, ushort direction)
     {
         Rectangle from = PadBounds(focus);
-        Point centre = new(from.Left + from.Width / 2, from.Top + from.Height / 2);
-        Control? best = null;
-        int bestScore = int.MaxValue;
-        foreach (var control in controls)
-        {
-            Rectangle to = PadBounds(control);
-            bool past = (direction & Pad.Up) != 0 ? to.Bottom <= from.Top
-                : (direction & Pad.Down) != 0 ? to.Top >= from.Bottom
-                : (direction & Pad.Left) != 0 ? to.Right <= from.Left
-                : to.Left >= from.Right;
-            if (control == focus || !past)
-                continue;
-            int dx = Math.Abs(to.Left + to.Width / 2 - centre.X), dy = Math.Abs(to.Top + to.Height / 2 - centre.Y);
-            int score = (direction & (Pad.Up | Pad.Down)) != 0 ? dy + 2 * dx : dx + 2 * dy;
-            if (score < bestScore)
-                (best, bestScore) = (control, score);
-        }
-        return best;
+        bool vertical = (direction & (Pad.Up | Pad.Down)) != 0;
+        // How far a control lies past the focused one in that direction; negative when it does not.
+        int Gap(Rectangle to) => (direction & Pad.Up) != 0 ? from.Top - to.Bottom
+            : (direction & Pad.Down) != 0 ? to.Top - from.Bottom
+            : (direction & Pad.Left) != 0 ? from.Left - to.Right
+            : to.Left - from.Right;
+        var past = controls.Select(c => (control: c, bounds: PadBounds(c))).Where(c => c.control != focus && Gap(c.bounds) >= 0).ToList();
+        if (past.Count == 0)
+            return null;
+        if (!vertical)
+            return past.Where(c => c.bounds.Top < from.Bottom && c.bounds.Bottom > from.Top).OrderBy(c => Gap(c.bounds)).FirstOrDefault().control;
+        // Controls of one row rarely line up to the pixel, so the row takes in those a few pixels further.
+        int nearest = past.Min(c => Gap(c.bounds));
+        int centre = from.Left + from.Width / 2;
+        return past.Where(c => Gap(c.bounds) <= nearest + 12).OrderBy(c => Math.Abs(c.bounds.Left + c.bounds.Width / 2 - centre)).First().control;
     }
 
     /// <summary>Puts the focus (and with it the ring) on a control of the page, scrolled into sight.</summary>
@@ -179,7 +177,13 @@ internal partial class MainForm
         if (control == null)
             return;
         control.Focus();
-        if (page is ScrollableControl scroll)
-            scroll.ScrollControlIntoView(control);
+        // The scroll is worked out here from where the control shows: Mono's ScrollControlIntoView
+        // reads its place in its own parent rather than in the page, and so leaves it out of sight.
+        if (page is not ScrollableControl scroll)
+            return;
+        Rectangle at = page.RectangleToClient(PadBounds(control));
+        int by = at.Top < 0 ? at.Top : at.Bottom > page.ClientSize.Height ? Math.Min(at.Top, at.Bottom - page.ClientSize.Height) : 0;
+        if (by != 0)
+            scroll.AutoScrollPosition = new Point(-scroll.AutoScrollPosition.X, -scroll.AutoScrollPosition.Y + by);
     }
 }

@@ -69,6 +69,7 @@ partial class MainForm
         // A chooser with its Apply button on one line.
         Control pair(Control chooser, Control apply)
         {
+            chooser.Margin = new Padding(0, 7, 8, 0);
             var line = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Theme.Card, Margin = new Padding(0) };
             line.Controls.Add(chooser);
             line.Controls.Add(apply);
@@ -195,6 +196,7 @@ partial class MainForm
             : busy ? "The NVIDIA options are locked until the download has finished."
             : !nvidia ? (chosen != "" ? chosen : "The game found no NVIDIA card; this PC") + " cannot use DLAA, DLSS or frame generation: they need an NVIDIA RTX card."
             : "";
+        gpuNote.Visible = rowLabels[gpuNote].Visible = gpuNote.Text != "";
     }
 
     /// <summary>

@@ -121,13 +121,10 @@ static class NvidiaLicenseDialog
             MinimizeBox = false,
             MaximizeBox = false,
             ShowInTaskbar = false,
-            AutoSize = true,
-            AutoSizeMode = AutoSizeMode.GrowAndShrink,
             BackColor = Theme.Back,
             ForeColor = Theme.Text,
-            Padding = new Padding(20),
         };
-        var body = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Back };
+        var body = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Back, Location = new Point(20, 20) };
         var text = Theme.Label($"{title} is downloaded directly from NVIDIA and may only be used under NVIDIA's licences. "
             + "Read them before you accept:", 10f);
         text.MaximumSize = new Size(480, 0);
@@ -142,11 +139,13 @@ static class NvidiaLicenseDialog
         var cancel = Theme.Button("Cancel", false, "");
         accept.DialogResult = DialogResult.OK;
         cancel.DialogResult = DialogResult.Cancel;
-        var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Back, Margin = new Padding(0, 16, 0, 0) };
+        var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Back, Padding = new Padding(0, 16, 0, 0) };
         buttons.Controls.Add(accept);
         buttons.Controls.Add(cancel);
         body.Controls.Add(buttons);
         dialog.Controls.Add(body);
+        // Sized from its laid-out content by hand: Mono's auto-sized forms cut the last row off.
+        dialog.Load += (_, _) => dialog.ClientSize = body.PreferredSize + new Size(40, 40);
         // Esc cancels; Enter does not accept, so consent is always a click on Accept.
         dialog.CancelButton = cancel;
         return dialog.ShowDialog(owner) == DialogResult.OK;

@@ -26,6 +26,34 @@ public class ProgramTests
     }
 
     [Fact]
+    public void PrepareBuildsAndPlayStartsTheGame()
+    {
+        Mirror.Ensure();
+        var folder = Launcher.TempFolder();
+        var game = Path.Combine(folder, "violet.xci");
+        using (var zip = System.IO.Compression.ZipFile.Open(game, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("romfs/field/map.bin").Open())) writer.Write("map");
+            using (var writer = new StreamWriter(zip.CreateEntry("header.bin").Open())) writer.Write("01008F6008C5E000");
+        }
+        File.WriteAllText(Path.Combine(folder, "update.nsp"), "update");
+        File.WriteAllText(Path.Combine(folder, "prod.keys"), "keys");
+        var target = Path.Combine(folder, "target");
+
+        var (code, output, error) = Launcher.Run("--prepare", "--game", game, "--update", Path.Combine(folder, "update.nsp"),
+            "--keys", Path.Combine(folder, "prod.keys"), "--target", target);
+
+        Assert.True(code == 0, error);
+        Assert.Contains("progress 0.", output);
+        Assert.Equal("progress 1.00 Ready", output.Trim().Split('\n').Last().Trim());
+        foreach (var file in new[] { "build/game/valteren.exe", "build/launcher_version.txt", "launcher.log", "game/romfs/field/map.bin" })
+            Assert.True(File.Exists(Path.Combine(target, "ValteRen", file)), file);
+
+        Assert.Equal(0, Launcher.Run("--play", "--target", target).Code);
+        Assert.True(File.Exists(Path.Combine(target, "ValteRen", "build", "game", "logs", "valteren.log")));
+    }
+
+    [Fact]
     public void PlayNeedsABuiltTarget()
     {
         Assert.Equal((1, "The --target installation folder is required."), Short(Launcher.Run("--play")));

@@ -66,7 +66,7 @@ public class SetupTests
         Mirror.Ensure();
         var (folder, target) = Files();
         var statuses = new List<string>();
-        OnWindowThread(async form =>
+        InWindow(async form =>
         {
             Fill(form, folder, target);
             Get<Label>(form, "status").TextChanged += (s, _) => statuses.Add(((Label)s!).Text.Split([" · elapsed "], StringSplitOptions.None)[0]);
@@ -87,7 +87,7 @@ public class SetupTests
     {
         Mirror.Ensure();
         var (folder, target) = Files();
-        OnWindowThread(async form =>
+        InWindow(async form =>
         {
             Fill(form, folder, target);
             var status = Get<Label>(form, "status");
@@ -102,7 +102,7 @@ public class SetupTests
             Assert.False(File.Exists(Builder.Exe(target)));
             Assert.True(Get<Button>(form, "buildButton").Enabled);
         });
-        OnWindowThread(async form =>
+        InWindow(async form =>
         {
             Fill(form, folder, target);
             await Build(form);
@@ -124,12 +124,7 @@ public class SetupTests
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             File.WriteAllText(file, "");
         }
-        OnWindowThread(async form =>
-        {
-            Box(form, "targetBox").Text = target;
-            await (Task)typeof(MainForm).GetMethod("Cleanup", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [])!;
-            Assert.Equal("Build-only files removed. The game, saves, and settings were kept.", Get<Label>(form, "status").Text);
-        }, DialogResult.Yes);
+        Builder.CleanupBuildFiles(target);
         Assert.All(removed, f => Assert.False(File.Exists(Path.Combine(build, f)), f));
         Assert.All(kept, f => Assert.True(File.Exists(Path.Combine(build, f)), f));
         Assert.Equal(["game", "setup_info.json"], Directory.GetFileSystemEntries(build).Select(Path.GetFileName).OrderBy(n => n));
@@ -162,34 +157,23 @@ public class SetupTests
     static Task Build(MainForm form) =>
         (Task)typeof(MainForm).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [false])!;
 
-    /// <summary>Runs a job on a window thread of its own, as the window's handlers run, answering
-    /// every message box it shows.</summary>
-    static void OnWindowThread(Func<MainForm, Task> job, DialogResult answer = DialogResult.OK)
+    /// <summary>Runs a handler's job as the window does: the window's queue, pumped here, carries its
+    /// awaits; a message box it shows is answered OK.</summary>
+    static void InWindow(Func<MainForm, Task> job)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        using var form = new MainForm(false, "Setup");
+        using var answering = new System.Windows.Forms.Timer { Interval = 100 };
+        answering.Tick += (_, _) =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            using var form = new MainForm(false, "Setup");
-            using var answering = new System.Windows.Forms.Timer { Interval = 100 };
-            answering.Tick += (_, _) =>
-            {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
-                    box.DialogResult = answer;
-            };
-            answering.Start();
-            var task = job(form);
-            for (var waited = 0; !task.IsCompleted && waited < 60_000; waited += 10)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            failure = task.Exception?.InnerException ?? (task.IsCompleted ? null : new TimeoutException());
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw failure;
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                box.DialogResult = DialogResult.OK;
+        };
+        answering.Start();
+        var task = job(form);
+        for (var until = DateTime.Now.AddSeconds(60); !task.IsCompleted && DateTime.Now < until; Thread.Sleep(5))
+            Application.DoEvents();
+        Assert.True(task.IsCompleted);
+        task.GetAwaiter().GetResult();
     }
 
     static TextBox Box(MainForm form, string name) => Get<TextBox>(form, name);

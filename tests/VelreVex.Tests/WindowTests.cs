@@ -53,9 +53,9 @@ public class WindowTests : IDisposable
         var form = Open();
         var pages = Pages(form);
         Assert.Equal(["Home", "Setup", "Settings", "Controls", "Saves", "Mods", "Tools", "Update", "Feedback"], pages.Keys);
-        foreach (var (name, (nav, _)) in pages)
+        foreach (var name in pages.Keys)
         {
-            nav.PerformClick();
+            pages[name].Item1.PerformClick();
             Assert.Equal(name, Get<string>(form, "currentPage"));
             Assert.Equal([name], pages.Where(p => p.Value.Item2.Visible).Select(p => p.Key));
             Assert.Equal([name], pages.Where(p => p.Value.Item1.Selected).Select(p => p.Key));
