@@ -17,12 +17,27 @@ static class ApplicationConfiguration
     }
 }
 
+/// <summary>Opens a web address or a folder with the desktop's handler.</summary>
+static class Shell
+{
+    /// <summary>Shell execute; Debian's Mono finds xdg-open for it but never runs it, so there xdg-open is
+    /// started itself, with the address as one argument (Mono splits arguments as a shell does).</summary>
+    public static void Open(string target)
+    {
+        if (Type.GetType("Mono.Runtime") is null)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+        else
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "'" + target.Replace("'", "'\\''") + "'") { UseShellExecute = false })?.Dispose();
+    }
+}
+
 static class Compat
 {
     extension(Environment)
     {
-        /// <summary>The launcher's own file: the entry assembly, which under Mono is not the runtime's binary.</summary>
-        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+        /// <summary>The launcher's own file: the entry assembly, which under Mono is not the runtime's binary,
+        /// or the launcher's assembly where a host (a test runner) loaded it.</summary>
+        public static string? ProcessPath => (Assembly.GetEntryAssembly() ?? typeof(Compat).Assembly).Location;
 
         public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency * 1000);
     }

@@ -124,7 +124,7 @@ internal static class Feedback
 		}
 		try
 		{
-			Process.Start(new ProcessStartInfo(report) { UseShellExecute = true });
+			Shell.Open(report);
 		}
 		catch
 		{

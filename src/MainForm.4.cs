@@ -159,7 +159,7 @@ internal partial class MainForm : Form
             // was added.
             string folder = Path.Combine(Builder.Root(targetBox.Text), "mods");
             Directory.CreateDirectory(folder);
-            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+            Shell.Open(folder);
         };
         return page;
     }

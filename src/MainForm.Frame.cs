@@ -141,6 +141,8 @@ partial class MainForm
         content.ResumeLayout(true);
         currentPage = page;
         padIndex = padTabs.IndexOf(page);
+        // L and R change the page from the pad: its cursor follows.
+        if (Pad.Active) PadMarkSidebar();
         switch (page)
         {
             case "Home": RefreshHome(); break;

@@ -58,11 +58,12 @@ internal partial class MainForm
         Control? focus = PadFocus();
         if ((pressed & Pad.B) != 0)
         {
-            // The page keeps its place for the next visit; the window's focus leaves it, so no ring shows.
+            // The page keeps its place for the next visit; the window's focus moves to its sidebar
+            // button, which draws none, so no ring shows in the page.
             if (focus != null && controls.Contains(focus))
                 padLastFocus[currentPage] = focus;
             padInPage = false;
-            ActiveControl = null;
+            pages[currentPage].nav.Focus();
             PadMarkSidebar();
             return;
         }
@@ -177,8 +178,8 @@ internal partial class MainForm
         if (control == null)
             return;
         control.Focus();
-        // The scroll is worked out here from where the control shows: Mono's ScrollControlIntoView
-        // reads its place in its own parent rather than in the page, and so leaves it out of sight.
+        // The scroll is worked out here from where the control shows: under Mono, ScrollControlIntoView
+        // leaves a control nested in the page's panels out of sight.
         if (page is not ScrollableControl scroll)
             return;
         Rectangle at = page.RectangleToClient(PadBounds(control));

@@ -56,7 +56,7 @@ partial class MainForm
             if (ProfileDir() is not { } folder)
                 return;
             Directory.CreateDirectory(folder);
-            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+            Shell.Open(folder);
         };
         restoreBackup.Click += (_, _) =>
         {

@@ -11,7 +11,6 @@ partial class MainForm
     {
         var page = new Panel { BackColor = Theme.Back };
         var files = Grid(3);
-        files.BackColor = Theme.Card;
         files.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         files.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         files.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
@@ -19,11 +18,14 @@ partial class MainForm
         void Row(string name, TextBox box, string cue, Action<Button> browse)
         {
             var label = Theme.Label(name, 10f);
-            label.Margin = new Padding(0, 10, 16, 0);
-            box.Dock = DockStyle.Fill;
-            box.Margin = new Padding(0, 6, 8, 6);
+            // Anchored to the sides only, the label and the box sit in the middle of their row.
+            label.Anchor = AnchorStyles.Left;
+            label.Margin = new Padding(0, 0, 16, 0);
+            box.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+            box.Margin = new Padding(0, 0, 8, 0);
             box.PlaceholderText = cue;
             var button = Theme.Button("Browse…", false, "\uE8B7");
+            button.Margin = new Padding(0, 4, 0, 4);
             button.Click += (_, _) => browse(button);
             files.Controls.AddRange([label, box, button]);
         }
@@ -58,8 +60,6 @@ partial class MainForm
 
         var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Card, WrapContents = true };
         buttons.Controls.AddRange([buildButton, repairButton, cancelButton, playButton]);
-        progress.Height = 8;
-        progress.Margin = new Padding(0, 12, 0, 8);
         // The elapsed label sits beside the status on one line.
         var statusLine = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Card, WrapContents = true };
         status.MaximumSize = new Size(760, 0);

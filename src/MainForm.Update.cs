@@ -18,7 +18,6 @@ partial class MainForm
         buttons.Controls.AddRange([checkUpdate, installUpdate]);
         // The notes box fills the card's width; CheckUpdate shows it only for a newer release.
         notes.Height = 260;
-        notes.Margin = new Padding(0, 10, 0, 0);
         page.Controls.Add(CardOf(version, updateStatus, buttons, Spacer(10), notes));
         page.Controls.Add(Header("Update", "Get the newest launcher. Your settings, saves and game are kept."));
         return page;

@@ -408,7 +408,7 @@ partial class MainForm : Form
             var link = new LinkLabel { Text = text, AutoSize = true, LinkColor = Theme.Accent2, BackColor = Color.Transparent, Margin = new Padding(0, 0, 16, 0) };
             // UseShellExecute lets the system's handler open the address instead of trying to
             // start it as a program.
-            link.Click += (_, _) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            link.Click += (_, _) => Shell.Open(url);
             return link;
         }
         var title = Theme.Label("Quick help", 10.5f, false, FontStyle.Bold);
@@ -462,7 +462,7 @@ partial class MainForm : Form
         {
             var root = Builder.Root(targetBox.Text);
             // If the folder does not exist, the click does nothing and shows no message.
-            if (Directory.Exists(root)) Process.Start(new ProcessStartInfo(root) { UseShellExecute = true });
+            if (Directory.Exists(root)) Shell.Open(root);
         };
         // Equal widths for the team cards whenever the row resizes
         teamRow.SizeChanged += (_, _) => LayoutTeam();

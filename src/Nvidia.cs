@@ -124,7 +124,7 @@ static class NvidiaLicenseDialog
             BackColor = Theme.Back,
             ForeColor = Theme.Text,
         };
-        var body = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Back, Location = new Point(20, 20) };
+        var body = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, BackColor = Theme.Back, Location = new Point(20, 20) };
         var text = Theme.Label($"{title} is downloaded directly from NVIDIA and may only be used under NVIDIA's licences. "
             + "Read them before you accept:", 10f);
         text.MaximumSize = new Size(480, 0);
@@ -132,14 +132,14 @@ static class NvidiaLicenseDialog
         foreach (var (name, url) in licences)
         {
             var link = new LinkLabel { Text = name, AutoSize = true, LinkColor = Theme.Accent2, BackColor = Color.Transparent, Margin = new Padding(0, 8, 0, 0) };
-            link.Click += (_, _) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            link.Click += (_, _) => Shell.Open(url);
             body.Controls.Add(link);
         }
         var accept = Theme.Button("Accept and download", true, "\uE896");
         var cancel = Theme.Button("Cancel", false, "");
         accept.DialogResult = DialogResult.OK;
         cancel.DialogResult = DialogResult.Cancel;
-        var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Back, Padding = new Padding(0, 16, 0, 0) };
+        var buttons = new FlowLayoutPanel { AutoSize = true, BackColor = Theme.Back, Margin = new Padding(0, 16, 0, 0) };
         buttons.Controls.Add(accept);
         buttons.Controls.Add(cancel);
         body.Controls.Add(buttons);

@@ -237,7 +237,11 @@ static class Program
                 // size and saved to the given path. Closing it then ends Application.Run.
                 await Task.Delay(1500);
                 using var bitmap = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+                // Mono's DrawToBitmap leaves out the child controls, so there the screen is copied.
+                if (Type.GetType("Mono.Runtime") is null)
+                    form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+                else
+                    using (var screen = Graphics.FromImage(bitmap)) screen.CopyFromScreen(form.Location, Point.Empty, form.Size);
                 bitmap.Save(shot);
                 form.Close();
             };

@@ -21,12 +21,12 @@ public class ModsTests
         Write(Path.Combine(target, "code", "exefs", "main.npdm"));
         Directory.CreateDirectory(Path.Combine(target, "empty"));
         Directory.CreateDirectory(Path.Combine(root, "tools"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/toolchain/tools/mod_files.py"), Path.Combine(root, "tools", "mod_files.py"));
-        // The game folder's Python as a script handing on to python3.
-        Write(Path.Combine(root, "python", "python.exe"));
-        File.WriteAllText(Path.Combine(root, "python", "python.exe"), "#!/bin/sh\nexec python3 \"$@\"\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(root, "python", "python.exe"))!.WaitForExit();
+        File.Copy(Path.Combine(Mirror.Repository, "stubs", "toolchain", "tools", "mod_files.py"), Path.Combine(root, "tools", "mod_files.py"));
+        // The game folder's Python, as a build unpacks it from the mirror.
+        System.IO.Compression.ZipFile.ExtractToDirectory(Directory.GetFiles(Path.Combine(Mirror.Repository, "stubs", "mirror", "python"), "*.zip").Single(), Path.Combine(root, "python"));
 
+        // The page's awaits come back through the window's own queue, which Pump and Call run.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var form = new MainForm(false);
         Get<TextBox>(form, "targetBox").Text = target;
         Call(form, "LoadMods");
@@ -38,20 +38,15 @@ public class ModsTests
         Assert.Equal(["ui/a.bntx\t" + Path.Combine(target, "big", "romfs", "ui", "a.bntx"), "ui/b.bin\t" + Path.Combine(target, "code", "romfs", "ui", "b.bin")], Listed(root));
         Assert.Contains("mod_files = 1", File.ReadAllLines(Builder.Ini(target)));
 
-        Get<ComboBox>(form, "modMaxSize").SelectedIndex = 1; // 1 MiB
-        Pump(form);
-        Assert.Equal(["ui/b.bin\t" + Path.Combine(target, "code", "romfs", "ui", "b.bin")], Listed(root));
-        Get<CheckBox>(form, "modBntxOnly").Checked = true;
-        Pump(form);
-        Assert.Contains("1 over the size limit, 1 non-BNTX", Get<Label>(form, "modNote").Text);
-
-        Get<ComboBox>(form, "modMaxSize").SelectedIndex = 0;
-        Pump(form);
-        Get<CheckBox>(form, "modBntxOnly").Checked = false;
-        Pump(form);
         Get<FlowLayoutPanel>(form, "modList").Controls[1].Controls.OfType<Toggle>().Single().PerformToggle();
         Pump(form);
         Assert.Equal(["ui/a.bntx\t" + Path.Combine(target, "big", "romfs", "ui", "a.bntx"), "ui/b.bin\t" + Path.Combine(target, "big", "romfs", "ui", "b.bin")], Listed(root));
+        Get<ComboBox>(form, "modMaxSize").SelectedIndex = 1; // 1 MiB
+        Pump(form);
+        Assert.Equal(["ui/b.bin\t" + Path.Combine(target, "big", "romfs", "ui", "b.bin")], Listed(root));
+        Get<CheckBox>(form, "modBntxOnly").Checked = true;
+        Pump(form);
+        Assert.Contains("0 replacement files selected from 1 mod; 1 over the size limit, 1 non-BNTX", Get<Label>(form, "modNote").Text);
         typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Get<FlowLayoutPanel>(form, "modList").Controls[0].Controls.OfType<Button>().Single(), [EventArgs.Empty]);
         Pump(form);
@@ -66,7 +61,7 @@ public class ModsTests
 
     static string[] Listed(string root) => File.ReadAllLines(Path.Combine(root, "game", "mod_files.txt"));
 
-    /// <summary>Lets the page's handlers run to their end: the window's own queue carries their awaits.</summary>
+    /// <summary>Lets the page's handlers run to their end.</summary>
     static void Pump(MainForm form)
     {
         while (Get<bool>(form, "modsBusy"))

@@ -2,44 +2,98 @@ using System.Reflection;
 
 namespace VelreVex.Tests;
 
-/// <summary>The pad driving the window through the stand-in controller's state file.</summary>
+/// <summary>The pad's presses as PollPad hands them on, to the sidebar, a page or an open menu.</summary>
 public class PadTests
 {
     [Fact]
-    public void Probe()
+    public void SidebarAndPageFollowThePad()
+    {
+        using var form = Open("Setup");
+        var details = Get<CheckBox>(form, "details");
+        Press(form, "PadInSidebar", Pad.Down);
+        Assert.Equal("Settings", Get<string>(form, "currentPage"));
+        Assert.True(Nav(form, "Settings").PadCursor);
+        Press(form, "PadInSidebar", Pad.Up);
+        Press(form, "PadInSidebar", Pad.A);
+        Assert.True(Get<bool>(form, "padInPage") && Get<Control>(form, "padBack").Visible && !Nav(form, "Setup").PadCursor);
+        Assert.Same(Get<TextBox>(form, "baseBox"), Focused(form));
+        // Right stays in the row, Down goes to the next one.
+        Press(form, "PadInPage", Pad.Right);
+        Assert.Equal((true, "Browse…"), (Focused(form) is Button, Focused(form)!.Text));
+        int top = Focused(form)!.RectangleToScreen(default).Y;
+        Press(form, "PadInPage", Pad.Down);
+        Assert.True(Focused(form)!.RectangleToScreen(default).Y > top);
+        for (int i = 0; i < 10 && Focused(form) != details; i++)
+            Press(form, "PadInPage", Pad.Down);
+        Press(form, "PadInPage", Pad.A);
+        Assert.True(details.Checked);
+        // B leaves for the sidebar; entering again finds the focus where it was.
+        Press(form, "PadInPage", Pad.B);
+        Assert.True(!Get<bool>(form, "padInPage") && !Get<Control>(form, "padBack").Visible && Nav(form, "Setup").PadCursor && !details.Focused);
+        Press(form, "PadInSidebar", Pad.Right);
+        Assert.Same(details, Focused(form));
+    }
+
+    [Fact]
+    public void PadSetsValuesAndChoosesFromAMenu()
+    {
+        var target = Launcher.TempFolder();
+        Directory.CreateDirectory(Path.GetDirectoryName(Builder.Exe(target))!);
+        File.WriteAllText(Builder.Exe(target), "");
+        using var form = Open("Controls");
+        Get<TextBox>(form, "targetBox").Text = target;
+        Call(form, "LoadControls");
+        Press(form, "PadInSidebar", Pad.A);
+        var layout = Get<ComboBox>(form, "padLayout");
+        Assert.Same(layout, Focused(form));
+        Press(form, "PadInPage", Pad.Right);
+        Assert.Equal(1, layout.SelectedIndex);
+        Press(form, "PadInPage", Pad.Down);
+        var deadzone = Get<TrackBar>(form, "deadzone");
+        Assert.Same(deadzone, Focused(form));
+        Press(form, "PadInPage", Pad.Left);
+        Assert.Equal(7, deadzone.Value);
+        // A pad button's menu: Down past Default, None and the separator, A chooses; B closes it unchanged.
+        var button = Get<PadButton?[]>(form, "padButtons").First(b => b != null)!;
+        button.Focus();
+        Cursor.Position = Point.Empty; // a pointer over the opening menu would pick its item too
+        Press(form, "PadInPage", Pad.A);
+        Assert.True(Get<ContextMenuStrip>(form, "padMenu") is { Visible: true } menu && menu == button.ContextMenuStrip);
+        for (int i = 0; i < 3; i++)
+            Press(form, "PadInMenu", Pad.Down);
+        Press(form, "PadInMenu", Pad.A);
+        Assert.Equal(("east", false, null), (button.Pad, button.ContextMenuStrip!.Visible, Get<ContextMenuStrip?>(form, "padMenu")));
+        Press(form, "PadInPage", Pad.A);
+        Press(form, "PadInMenu", Pad.Down);
+        Press(form, "PadInMenu", Pad.B);
+        Assert.Equal(("east", false), (button.Pad, button.ContextMenuStrip.Visible));
+        Directory.Delete(target, true);
+    }
+
+    /// <summary>A shown window on that page, its settings read from an empty home.</summary>
+    static MainForm Open(string page)
     {
         var home = Launcher.TempFolder();
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        var state = Path.Combine(home, "pad");
-        Environment.SetEnvironmentVariable("VELREVEX_PAD", state);
-        using var form = new MainForm(false, "Controls");
+        var form = new MainForm(false, page);
         form.Show();
-        for (int i = 0; i < 50 && Form.ActiveForm != form; i++) { form.Activate(); Application.DoEvents(); Thread.Sleep(20); }
-        var log = new List<string>();
-        log.Add($"active {Form.ActiveForm == form}");
-        void Poll(int buttons) { if (buttons != 0) Call(form, Get(form, "padMenu") is ContextMenuStrip { Visible: true } ? "PadInMenu" : (bool)Get(form, "padInPage")! ? "PadInPage" : "PadInSidebar", (ushort)buttons); }
-        void Press(int buttons) { Poll(buttons); Poll(0); Application.DoEvents(); log.Add($"{buttons}: inPage {Get(form, "padInPage")} focus {Focus(form)}"); }
-        Poll(0);
-        Press(Pad.A);
-        Press(Pad.Down); Press(Pad.Down); Press(Pad.Down); Press(Pad.A); Press(Pad.Down); Press(Pad.Down); Press(Pad.Down); Press(Pad.Down); Press(Pad.Right); Press(Pad.Down);
-        Press(Pad.Right);
-        Press(Pad.A);
-        log.Add($"menu {Get(form, "padMenu")} {(Get(form, "padMenu") as ContextMenuStrip)?.Visible}");
-        Press(Pad.Down); Press(Pad.Down);
-        Press(Pad.A);
-        Press(Pad.B);
-        Press(Pad.A);
-        File.Delete(state);
-        Assert.Fail(string.Join("\n", log));
+        typeof(MainForm).GetMethod("Show", BindingFlags.NonPublic | BindingFlags.Instance, null, [typeof(string)], null)!.Invoke(form, [page]);
+        Application.DoEvents();
+        return form;
     }
 
-    static string Focus(MainForm form)
+    static void Press(MainForm form, string handler, ushort pressed)
     {
-        var c = (Control?)Call(form, "PadFocus");
-        return c == null ? "null" : $"{c.GetType().Name} '{c.Text}' {c.Focused} {(c is CheckBox b ? b.Checked : "")} {(c is TrackBar t ? t.Value : "")}";
+        typeof(MainForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [pressed]);
+        Application.DoEvents();
     }
 
-    static object? Call(MainForm form, string name, params object[] args) => typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
-    static object? Get(MainForm form, string name) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form);
+    static Control? Focused(MainForm form) => (Control?)typeof(MainForm).GetMethod("PadFocus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, []);
+
+    static NavButton Nav(MainForm form, string page) => Get<Dictionary<string, (NavButton nav, Control page)>>(form, "pages")[page].nav;
+
+    static T Get<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+
+    static void Call(MainForm form, string name) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, []);
 }

@@ -80,6 +80,7 @@ public class SetupTests
         Assert.Equal("{\"game\": \"violet\"}", File.ReadAllText(Path.Combine(Builder.Root(target), "build", "setup_info.json")));
         Assert.True(File.Exists(Path.Combine(Builder.Root(target), "game", "romfs", "field", "area.bin")));
         Assert.True(Builder.HasDlc(target));
+        Directory.Delete(folder, true);
     }
 
     [Fact]
@@ -109,6 +110,7 @@ public class SetupTests
             Assert.StartsWith("Done!", Get<Label>(form, "status").Text);
             Assert.Contains("toolchain: done in an earlier run", Get<TextBox>(form, "log").Text);
         });
+        Directory.Delete(folder, true);
     }
 
     [Fact]
@@ -128,6 +130,7 @@ public class SetupTests
         Assert.All(removed, f => Assert.False(File.Exists(Path.Combine(build, f)), f));
         Assert.All(kept, f => Assert.True(File.Exists(Path.Combine(build, f)), f));
         Assert.Equal(["game", "setup_info.json"], Directory.GetFileSystemEntries(build).Select(Path.GetFileName).OrderBy(n => n));
+        Directory.Delete(target, true);
     }
 
     /// <summary>A base game as a zip with romfs files and Violet's title id, its update, prod.keys
@@ -160,6 +163,15 @@ public class SetupTests
     /// <summary>Runs a handler's job as the window does: the window's queue, pumped here, carries its
     /// awaits; a message box it shows is answered OK.</summary>
     static void InWindow(Func<MainForm, Task> job)
+    {
+        // The window's context, even where the runner has put its own, so that the awaits come back here.
+        var runner = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try { Pump(job); }
+        finally { SynchronizationContext.SetSynchronizationContext(runner); }
+    }
+
+    static void Pump(Func<MainForm, Task> job)
     {
         using var form = new MainForm(false, "Setup");
         using var answering = new System.Windows.Forms.Timer { Interval = 100 };

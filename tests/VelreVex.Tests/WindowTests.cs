@@ -6,7 +6,7 @@ namespace VelreVex.Tests;
 /// the settings kept per launcher copy, and Home's hero and team.</summary>
 public class WindowTests : IDisposable
 {
-    readonly string temp = Path.Combine(Path.GetTempPath(), "window-" + Guid.NewGuid().ToString("N"));
+    readonly string temp = Launcher.TempFolder();
     /// <summary>The settings file LoadSettings reads: this launcher's (the test host's) own, kept as it was.</summary>
     readonly string settings;
     readonly string? before;
@@ -14,7 +14,6 @@ public class WindowTests : IDisposable
 
     public WindowTests()
     {
-        Directory.CreateDirectory(temp);
         Environment.SetEnvironmentVariable("HOME", temp);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
         settings = LauncherSettingsProfile.Create(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ValteRen-Launcher.exe"),

@@ -6,10 +6,11 @@ non-zero exit) and leaves what the launcher reads later: build/game/valteren.exe
 from tools/game/), build/setup_info.json, build/svhost_supported.txt, game/romfs/ (for tries the
 base file is a zip whose romfs/ entries are unpacked there) and game/dlc/1/ for a DLC. The
 build-only files it leaves (build/toolchain, build/src, build/gen, build/obj) are what Builder.
-CleanupBuildFiles removes. A finished step is stamped in build/obj, so the next run goes on where
-a stopped one ended; a stamp older than this script (the payload unpacked anew) does not count.
+CleanupBuildFiles removes. A finished step is stamped in build/obj with the inputs and this build's
+own files, so the next run with the same ones goes on where a stopped one ended.
 Python 3, standard library only."""
 import argparse
+import hashlib
 import json
 import mmap
 import os
@@ -104,15 +105,17 @@ def main():
     plan = [k for k in ("check", "toolchain", "extract", "fonts", "romfs", "dlc", "menu", "fps", "icon",
                         "lift", "build", "selftest", "shaders", "cleanup") if k != "dlc" or a.dlc]
     say("PLAN", ",".join(plan))
-    # What a stamp must hold for its step to count as done: these very inputs.
+    # What a stamp must hold for its step to count as done: these very inputs, and this build's own
+    # files as they are now (the launcher re-dates them whenever it unpacks, so dates cannot tell).
+    own = [os.path.join(TOOLS, n) for n in ("setup_build.py", os.path.join("game", "valteren.exe"))]
     inputs = json.dumps([(f, os.path.getsize(f), os.path.getmtime(f)) if os.path.isfile(f) else f
-                         for f in (a.base, a.update, a.keys, a.dlc, a.firmware)])
+                         for f in (a.base, a.update, a.keys, a.dlc, a.firmware)]
+                        + [hashlib.sha256(open(f, "rb").read()).hexdigest() for f in own])
     game = None
     for n, key in enumerate(plan, 1):
         say("STEP", f"{n} {len(plan)} {key}")
         stamp = os.path.join(build, "obj", key + ".done")
-        if key not in ("check", "selftest", "cleanup") and os.path.isfile(stamp) \
-                and os.path.getmtime(stamp) > os.path.getmtime(__file__) and open(stamp).read() == inputs:
+        if key not in ("check", "selftest", "cleanup") and os.path.isfile(stamp) and open(stamp).read() == inputs:
             say("LOG", f"{key}: done in an earlier run")
             continue
         time.sleep(PAUSE)
