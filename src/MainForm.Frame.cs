@@ -74,6 +74,12 @@ partial class MainForm
         foreach (var c in controls.Reverse())
         {
             c.Dock = DockStyle.Top;
+            // Mono draws a docked self-sizing label on one line: the wrapped note gets its height fixed.
+            if (c is Label { AutoSize: true, MaximumSize.Width: > 0 } note)
+            {
+                note.Height = note.GetPreferredSize(new Size(note.MaximumSize.Width, 0)).Height;
+                note.AutoSize = false;
+            }
             card.Controls.Add(c);
         }
         return card;

@@ -98,12 +98,14 @@ static class Program
         // By default the game goes beside the executable.
         var target = Option(args, "--target")
             ?? Path.GetDirectoryName(Environment.ProcessPath) ?? "";
-        // "C:\Game\" and "C:\Game" become the same target.
-        if (target != "") target = Path.TrimEndingDirectorySeparator(target);
+        // "C:\Game\" and "C:\Game" become the same target; the build runs in the target's folder,
+        // so a path given relative to this one is made whole.
+        if (target != "") target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
+        string Input(string name) => Option(args, name) is { Length: > 0 } path ? Path.GetFullPath(path) : "";
         var inputs = new Inputs(
-            Option(args, "--game") ?? "", Option(args, "--update") ?? "",
-            Option(args, "--dlc") ?? "", Option(args, "--keys") ?? "", target,
-            Option(args, "--firmware") ?? "");
+            Input("--game"), Input("--update"),
+            Input("--dlc"), Input("--keys"), target,
+            Input("--firmware"));
         // Checks run in a fixed order and the first problem returns, so only one failure line is
         // ever printed.
         if (!File.Exists(inputs.Base))
@@ -193,6 +195,8 @@ static class Program
         var target = Option(args, "--target");
         if (string.IsNullOrWhiteSpace(target))
             return Fail("The --target installation folder is required.");
+        // The game starts in its own folder, so a relative target is made whole first.
+        target = Path.GetFullPath(target);
         if (!File.Exists(Builder.Exe(target)))
             return Fail("The PokiNative game executable was not found. Run setup first.");
         try

@@ -61,6 +61,26 @@ public class FeedbackTests
             "GPU: Radeon RX 7800 XT\nCPU: Ryzen 7 7700\nRAM: DDR5, 32 GB\nWindows version: Windows 11\n\nStutters in towns.", Clipboard.GetText());
     }
 
+    /// <summary>The stand-in browser gets the issue form with the fields; a report too long for an address rides the clipboard.</summary>
+    [Theory]
+    [InlineData(100, true)]
+    [InlineData(3000, false)]
+    public void OpenOnGitHubHandsTheBrowserTheIssue(int length, bool fits)
+    {
+        var opened = Path.Combine(Launcher.TempFolder(), "opened.txt");
+        Environment.SetEnvironmentVariable("VELREVEX_OPENED", opened);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Mirror.Repository, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        using var form = new MainForm(false, "Feedback");
+        Field<TextBox>(form, "fbReport").Text = new string('y', length);
+        Click(Field<Button>(form, "fbSend"));
+        for (var waited = 0; !File.Exists(opened) && waited < 5000; waited += 50) Thread.Sleep(50);
+        var url = File.ReadAllText(opened).Trim();
+        Assert.StartsWith("https://github.com/example-owner/ValteRen/issues/new?template=feedback.yml&title=", url);
+        Assert.Contains("&launcher=" + Uri.EscapeDataString(Program.DisplayVersion), url);
+        Assert.Equal(fits, url.EndsWith("&report=" + new string('y', length)));
+        if (!fits) Assert.Equal(new string('y', length), Clipboard.GetText());
+    }
+
     static void Click(Button button) => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(button, [EventArgs.Empty]);
 
     static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;

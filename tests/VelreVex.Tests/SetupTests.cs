@@ -33,6 +33,7 @@ public class SetupTests
         (Box(form, "baseBox").Text, Box(form, "updateBox").Text, Box(form, "dlcBox").Text) = (In(game), In(update), In(dlc));
         (Box(form, "keysBox").Text, Box(form, "firmwareBox").Text, Box(form, "targetBox").Text) = (In(keys), In(firmware), In(target));
         Assert.Equal(message, typeof(MainForm).GetMethod("CheckInputs", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, []));
+        Directory.Delete(folder, true);
     }
 
     [Theory]
@@ -58,6 +59,7 @@ public class SetupTests
         foreach (var file in new[] { "fw.zip", "FW.ZIP", "fw.7z" })
             File.WriteAllText(Path.Combine(folder, file), "");
         Assert.Equal(found, Builder.FirmwareFound(Path.Combine(folder, name)));
+        Directory.Delete(folder, true);
     }
 
     [Fact]
