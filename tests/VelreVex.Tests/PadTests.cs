@@ -10,7 +10,15 @@ public class PadTests
     {
         using var form = Open("Setup");
         var details = Get<CheckBox>(form, "details");
-        Press(form, "PadInSidebar", Pad.Down);
+        // Through the stand-in controller: released once to arm, then Down.
+        var pad = Path.Combine(Launcher.TempFolder(), "pad");
+        Environment.SetEnvironmentVariable("VELREVEX_PAD", pad);
+        foreach (var buttons in new[] { 0, Pad.Down, 0 })
+        {
+            File.WriteAllText(pad, $"{buttons} 0 0 0 0");
+            Call(form, "PollPad");
+        }
+        Environment.SetEnvironmentVariable("VELREVEX_PAD", null);
         Assert.Equal("Settings", Get<string>(form, "currentPage"));
         Assert.True(Nav(form, "Settings").PadCursor);
         Press(form, "PadInSidebar", Pad.Up);
@@ -32,6 +40,10 @@ public class PadTests
         Assert.True(!Get<bool>(form, "padInPage") && !Get<Control>(form, "padBack").Visible && Nav(form, "Setup").PadCursor && !details.Focused);
         Press(form, "PadInSidebar", Pad.Right);
         Assert.Same(details, Focused(form));
+        // A press of the mouse's button hands control back to the mouse.
+        var click = Message.Create(details.Handle, 0x0201, IntPtr.Zero, IntPtr.Zero);
+        Get<IMessageFilter>(form, "padMouse").PreFilterMessage(ref click);
+        Assert.True(!Pad.Active && !Get<Control>(form, "padBack").Visible);
     }
 
     [Fact]
@@ -67,6 +79,15 @@ public class PadTests
         Press(form, "PadInMenu", Pad.Down);
         Press(form, "PadInMenu", Pad.B);
         Assert.Equal(("east", false), (button.Pad, button.ContextMenuStrip.Visible));
+        // Clicked, it takes the next button pressed on the stand-in controller.
+        var pad = Path.Combine(target, "pad");
+        File.WriteAllText(pad, "0 0 0 0 0");
+        Environment.SetEnvironmentVariable("VELREVEX_PAD", pad);
+        button.PerformClick();
+        File.WriteAllText(pad, $"{Pad.X} 0 0 0 0");
+        typeof(PadButton).GetMethod("Poll", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(button, []);
+        Environment.SetEnvironmentVariable("VELREVEX_PAD", null);
+        Assert.Equal(("west", false), (button.Pad, button.Capturing));
         Directory.Delete(target, true);
     }
 
