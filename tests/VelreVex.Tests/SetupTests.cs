@@ -116,6 +116,43 @@ public class SetupTests
     }
 
     [Fact]
+    public void RepairSetsThePythonUpAgain()
+    {
+        Mirror.Ensure();
+        var (folder, target) = Files();
+        InWindow(async form =>
+        {
+            Fill(form, folder, target);
+            await Build(form);
+            var stale = Path.Combine(Builder.Root(target), "python", "stale.txt");
+            File.WriteAllText(stale, "");
+            await Build(form, true);
+            Assert.StartsWith("Done!", Get<Label>(form, "status").Text);
+            Assert.True(!File.Exists(stale) && File.Exists(Path.Combine(Builder.Root(target), "python", "python.exe")));
+        });
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void PlayStartsTheGameAndHomeShowsWhen()
+    {
+        Mirror.Ensure();
+        var (folder, target) = Files();
+        var log = Path.Combine(Builder.Root(target), "build", "game", "logs", "valteren.log");
+        InWindow(async form =>
+        {
+            Fill(form, folder, target);
+            await Build(form);
+            typeof(MainForm).GetMethod("Play", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, []);
+            for (var until = DateTime.Now.AddSeconds(20); !File.Exists(log) && DateTime.Now < until; await Task.Delay(50)) { }
+            typeof(MainForm).GetMethod("Show", BindingFlags.NonPublic | BindingFlags.Instance, null, [typeof(string)], null)!.Invoke(form, ["Home"]);
+            Assert.Contains(Get<FlowLayoutPanel>(form, "heroChips").Controls.OfType<Chip>(), chip => chip.Text.StartsWith("Last played "));
+        });
+        Assert.True(File.Exists(log));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public void CleanupRemovesTheBuildOnlyFilesAndKeepsTheGame()
     {
         var target = Launcher.TempFolder();
@@ -159,8 +196,8 @@ public class SetupTests
         Box(form, "targetBox").Text = target;
     }
 
-    static Task Build(MainForm form) =>
-        (Task)typeof(MainForm).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [false])!;
+    static Task Build(MainForm form, bool repair = false) =>
+        (Task)typeof(MainForm).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [repair])!;
 
     /// <summary>Runs a handler's job as the window does: the window's queue, pumped here, carries its
     /// awaits; a message box it shows is answered OK.</summary>

@@ -10,15 +10,39 @@ public class UpdateTests
     public void CheckShowsTheNewerReleaseAndItsNotes()
     {
         Mirror.Ensure();
-        using var form = new MainForm(false, "Update");
-        // The window's own queue carries the handler's awaits.
-        var check = (Task)typeof(MainForm).GetMethod("CheckUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [])!;
-        for (var waited = 0; !check.IsCompleted && waited < 30_000; waited += 5, Thread.Sleep(5))
-            Application.DoEvents();
+        using var form = Check();
         // The build publishes the next patch version as the feed's release.
         var next = new Version(Program.Current.Major, Program.Current.Minor, Program.Current.Build + 1);
         Assert.Equal($"Version {next.ToString(3)} is available.", Field<Label>(form, "updateStatus").Text);
         Assert.StartsWith("Launcher " + next.ToString(3), Field<TextBox>(form, "notes").Text);
+    }
+
+    /// <summary>The feed served in place of the build's: the running version, or no feed at all.</summary>
+    [Theory]
+    [InlineData("{\"tag_name\": \"v{current}\", \"assets\": [{\"name\": \"VelreVex.exe\", \"browser_download_url\": \"\"}]}", "You have the newest version")]
+    [InlineData("<html>", "Could not check for updates: ")]
+    public void CheckSaysWhenThereIsNothingNewer(string feed, string status)
+    {
+        Mirror.Ensure();
+        var latest = Path.Combine(Mirror.Repository, "stubs", "mirror", "releases", "latest");
+        var published = File.ReadAllText(latest);
+        File.WriteAllText(latest, feed.Replace("{current}", Program.Current.ToString(3)));
+        try
+        {
+            using var form = Check();
+            Assert.StartsWith(status, Field<Label>(form, "updateStatus").Text);
+        }
+        finally { File.WriteAllText(latest, published); }
+    }
+
+    /// <summary>The Update page after its check, the window's own queue carrying the handler's awaits.</summary>
+    static MainForm Check()
+    {
+        var form = new MainForm(false, "Update");
+        var check = (Task)typeof(MainForm).GetMethod("CheckUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [])!;
+        for (var waited = 0; !check.IsCompleted && waited < 30_000; waited += 5, Thread.Sleep(5))
+            Application.DoEvents();
+        return form;
     }
 
     /// <summary>A tag carries three parts while the assembly's version has four.</summary>
