@@ -40,8 +40,12 @@ public class ProgramTests
         File.WriteAllText(Path.Combine(folder, "prod.keys"), "keys");
         var target = Path.Combine(folder, "target");
 
-        var (code, output, error) = Launcher.Run("--prepare", "--game", game, "--update", Path.Combine(folder, "update.nsp"),
-            "--keys", Path.Combine(folder, "prod.keys"), "--target", target);
+        // Given as a user in that folder names them.
+        var here = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        var (code, output, error) = Launcher.Run("--prepare", "--game", "violet.xci", "--update", "update.nsp", "--keys", "prod.keys", "--target", "target");
+        var played = Launcher.Run("--play", "--target", "target").Code;
+        Environment.CurrentDirectory = here;
 
         Assert.True(code == 0, error);
         Assert.Contains("progress 0.", output);
@@ -49,8 +53,17 @@ public class ProgramTests
         foreach (var file in new[] { "build/game/valteren.exe", "build/launcher_version.txt", "launcher.log", "game/romfs/field/map.bin" })
             Assert.True(File.Exists(Path.Combine(target, "ValteRen", file)), file);
 
-        Assert.Equal(0, Launcher.Run("--play", "--target", target).Code);
+        Assert.Equal(0, played);
         Assert.True(File.Exists(Path.Combine(target, "ValteRen", "build", "game", "logs", "valteren.log")));
+    }
+
+    [Fact]
+    public void ShotSavesTheWindowAsAPicture()
+    {
+        var png = Path.Combine(Launcher.TempFolder(), "mods.png");
+        Assert.Equal(0, Launcher.Run("--tab=Mods", "--shot=" + png).Code);
+        using var picture = Image.FromFile(png);
+        Assert.True(picture.Width >= 800 && picture.Height >= 600);
     }
 
     [Fact]

@@ -38,6 +38,15 @@ public class SavesTests
         Assert.Equal("older", File.ReadAllText(main));
         Assert.Equal(["mine", "older", "played on"], Kept(game));
         Assert.Equal(2, Directory.GetDirectories(Path.Combine(game, "save_backups"), "*-launcher").Length);
+
+        // Open folder hands the profile folder to the stand-in file manager.
+        var opened = Path.Combine(target, "opened.txt");
+        Environment.SetEnvironmentVariable("VELREVEX_OPENED", opened);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Mirror.Repository, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Get<Button>(form, "openSaves"), [EventArgs.Empty]);
+        for (var waited = 0; !File.Exists(opened) && waited < 5000; waited += 50) Thread.Sleep(50);
+        Assert.Equal(Path.Combine(game, "save"), File.ReadAllText(opened).Trim());
         Directory.Delete(target, true);
     }
 
