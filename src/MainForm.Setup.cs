@@ -79,32 +79,7 @@ partial class MainForm
         return page;
     }
 
-    /// <summary>The Setup page's check before a build: the rules and messages of Program.Prepare,
-    /// in its order, giving the first problem or null.</summary>
-    string? CheckInputs()
-    {
-        var (game, update, dlc, keys, firmware) = (baseBox.Text, updateBox.Text, dlcBox.Text, keysBox.Text, firmwareBox.Text);
-        if (!File.Exists(game))
-            return "The base game (.xci, .nsp, or .nup) given with --game was not found.";
-        var package = game.EndsWith(".nup", StringComparison.OrdinalIgnoreCase);
-        if (!package && !game.EndsWith(".nsp", StringComparison.OrdinalIgnoreCase) && !game.EndsWith(".xci", StringComparison.OrdinalIgnoreCase))
-            return "The base game must be an .xci, .nsp, or .nup file.";
-        if (package && update != "")
-            return "The NUP package already supplies the game update; do not select a separate update.";
-        if (!package && !File.Exists(update))
-            return update == "" ? "An .xci or .nsp base game needs its 4.0.0 update (.nsp)."
-                : "The update (.nsp) given with --update was not found.";
-        if (keys == "" && package && dlc == "" && firmware != "")
-            return "Reading the firmware needs prod.keys, which a .nup alone does not: leave the firmware out to play with the free fonts, or give your prod.keys too.";
-        if ((keys != "" || Builder.KeysNeeded(game, dlc, firmware)) && !File.Exists(keys))
-            return keys == "" ? "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC."
-                : "The prod.keys given with --keys was not found.";
-        if (dlc != "" && !File.Exists(dlc))
-            return "The DLC file given with --dlc was not found.";
-        if (firmware != "" && !Builder.FirmwareFound(firmware))
-            return File.Exists(firmware)
-                ? "That file is not a .zip: choose a folder of your console's system NCA files or a .zip of one."
-                : "The firmware given with --firmware was not found: choose a folder of your console's system NCA files or a .zip of one.";
-        return targetBox.Text == "" ? "No target folder." : null;
-    }
+    /// <summary>The Setup page's check before a build: Program.Prepare's own, giving the first problem or null.</summary>
+    string? CheckInputs() => Program.FirstProblem(new Inputs(baseBox.Text, updateBox.Text, dlcBox.Text, keysBox.Text,
+        targetBox.Text, firmwareBox.Text))?.Message;
 }

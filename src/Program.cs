@@ -88,6 +88,59 @@ static class Program
     private static int WrongInput(string input, string reason)
         => Fail($"wrong-input {input} {reason}");
 
+    /// <summary>The first problem with a build's files, as Prepare and the Setup page check them: the
+    /// input a wrong-input line names (null for a plain failure) and the message; null when there is none.</summary>
+    public static (string? Input, string Message)? FirstProblem(Inputs inputs)
+    {
+        // Checks run in a fixed order and the first problem returns, so only one failure line is
+        // ever printed.
+        if (!File.Exists(inputs.Base))
+            return (null, "The base game (.xci, .nsp, or .nup) given with --game was not found.");
+        // The extension decides the kind, ignoring case. A .nup carries its own update, while .xci
+        // and .nsp need one given separately.
+        var package = inputs.Base.EndsWith(".nup", StringComparison.OrdinalIgnoreCase);
+        var nsp = inputs.Base.EndsWith(".nsp", StringComparison.OrdinalIgnoreCase);
+        var cartridge = inputs.Base.EndsWith(".xci", StringComparison.OrdinalIgnoreCase);
+        if (!package && !nsp && !cartridge)
+            return (null, "The base game must be an .xci, .nsp, or .nup file.");
+        if (package && inputs.Update != "")
+            return (
+                "update",
+                "The NUP package already supplies the game update; do not select a separate update.");
+        if (!package && !File.Exists(inputs.Update))
+            return (
+                "update",
+                inputs.Update == "" ? "An .xci or .nsp base game needs its 4.0.0 update (.nsp)."
+                    : "The update (.nsp) given with --update was not found.");
+        // A lone .nup with firmware but no keys or DLC gets a firmware-specific message before the
+        // general keys check below.
+        if (inputs.Keys == "" && package && inputs.Dlc == "" && inputs.Firmware != "")
+            return (
+                "firmware",
+                "Reading the firmware needs prod.keys, which a .nup alone does not: leave the firmware out to play with the free fonts, or give your prod.keys too.");
+        // Keys given are always checked for existence, even when Builder would not need them.
+        if (inputs.Keys != "" || Builder.KeysNeeded(inputs.Base, inputs.Dlc, inputs.Firmware))
+        {
+            if (!File.Exists(inputs.Keys))
+                return (null, inputs.Keys == ""
+                    ? "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC."
+                    : "The prod.keys given with --keys was not found.");
+        }
+        if (inputs.Dlc != "" && !File.Exists(inputs.Dlc))
+            return (null, "The DLC file given with --dlc was not found.");
+        // The message tells an existing non-zip file apart from a path that is missing.
+        if (inputs.Firmware != "" && !Builder.FirmwareFound(inputs.Firmware))
+            return (
+                "firmware",
+                File.Exists(inputs.Firmware)
+                    ? "That file is not a .zip: choose a folder of your console's system NCA files or a .zip of one."
+                    : "The firmware given with --firmware was not found: choose a folder of your console's system NCA files or a .zip of one.");
+        // Empty when no target was given and, for Prepare, the process path gave no folder either.
+        if (inputs.Target == "")
+            return (null, "No target folder.");
+        return null;
+    }
+
     /// <summary>Builds the game from the files given, printing progress for the launcher.</summary>
     private static int Prepare(string[] args)
     {
@@ -106,52 +159,8 @@ static class Program
             Input("--game"), Input("--update"),
             Input("--dlc"), Input("--keys"), target,
             Input("--firmware"));
-        // Checks run in a fixed order and the first problem returns, so only one failure line is
-        // ever printed.
-        if (!File.Exists(inputs.Base))
-            return Fail("The base game (.xci, .nsp, or .nup) given with --game was not found.");
-        // The extension decides the kind, ignoring case. A .nup carries its own update, while .xci
-        // and .nsp need one given separately.
-        var package = inputs.Base.EndsWith(".nup", StringComparison.OrdinalIgnoreCase);
-        var nsp = inputs.Base.EndsWith(".nsp", StringComparison.OrdinalIgnoreCase);
-        var cartridge = inputs.Base.EndsWith(".xci", StringComparison.OrdinalIgnoreCase);
-        if (!package && !nsp && !cartridge)
-            return Fail("The base game must be an .xci, .nsp, or .nup file.");
-        if (package && inputs.Update != "")
-            return WrongInput(
-                "update",
-                "The NUP package already supplies the game update; do not select a separate update.");
-        if (!package && !File.Exists(inputs.Update))
-            return WrongInput(
-                "update",
-                inputs.Update == "" ? "An .xci or .nsp base game needs its 4.0.0 update (.nsp)."
-                    : "The update (.nsp) given with --update was not found.");
-        // A lone .nup with firmware but no keys or DLC gets a firmware-specific message before the
-        // general keys check below.
-        if (inputs.Keys == "" && package && inputs.Dlc == "" && inputs.Firmware != "")
-            return WrongInput(
-                "firmware",
-                "Reading the firmware needs prod.keys, which a .nup alone does not: leave the firmware out to play with the free fonts, or give your prod.keys too.");
-        // Keys given are always checked for existence, even when Builder would not need them.
-        if (inputs.Keys != "" || Builder.KeysNeeded(inputs.Base, inputs.Dlc, inputs.Firmware))
-        {
-            if (!File.Exists(inputs.Keys))
-                return Fail(inputs.Keys == ""
-                    ? "prod.keys (--keys) are needed for an .xci or .nsp base game and for a DLC."
-                    : "The prod.keys given with --keys was not found.");
-        }
-        if (inputs.Dlc != "" && !File.Exists(inputs.Dlc))
-            return Fail("The DLC file given with --dlc was not found.");
-        // The message tells an existing non-zip file apart from a path that is missing.
-        if (inputs.Firmware != "" && !Builder.FirmwareFound(inputs.Firmware))
-            return WrongInput(
-                "firmware",
-                File.Exists(inputs.Firmware)
-                    ? "That file is not a .zip: choose a folder of your console's system NCA files or a .zip of one."
-                    : "The firmware given with --firmware was not found: choose a folder of your console's system NCA files or a .zip of one.");
-        // Empty only when neither --target nor the process path gave a folder.
-        if (inputs.Target == "")
-            return Fail("No target folder.");
+        if (FirstProblem(inputs) is { } problem)
+            return problem.Input is { } input ? WrongInput(input, problem.Message) : Fail(problem.Message);
         var percent = 0; var status = "Starting";
         // Each line is "progress <fraction> <status>", written in invariant culture, so 42 prints
         // as "progress 0.42 ..." whatever the system locale.
@@ -242,7 +251,7 @@ static class Program
                 await Task.Delay(1500);
                 using var bitmap = new Bitmap(form.Width, form.Height);
                 // Mono's DrawToBitmap leaves out the child controls, so there the screen is copied.
-                if (Type.GetType("Mono.Runtime") is null)
+                if (!Compat.Mono)
                     form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
                 else
                     using (var screen = Graphics.FromImage(bitmap)) screen.CopyFromScreen(form.Location, Point.Empty, form.Size);
