@@ -24,7 +24,7 @@ static class Shell
     /// started itself, with the address as one argument (Mono splits arguments as a shell does).</summary>
     public static void Open(string target)
     {
-        if (Type.GetType("Mono.Runtime") is null)
+        if (!Compat.Mono)
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
         else
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "'" + target.Replace("'", "'\\''") + "'") { UseShellExecute = false })?.Dispose();
@@ -33,6 +33,10 @@ static class Shell
 
 static class Compat
 {
+    /// <summary>Running under Mono, where a few Windows paths (shell execute, device contexts, the
+    /// front window) need another way.</summary>
+    public static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
     extension(Environment)
     {
         /// <summary>The launcher's own file: the entry assembly, which under Mono is not the runtime's binary,

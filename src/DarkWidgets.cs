@@ -133,9 +133,6 @@ class RoundCombo : ComboBox
     private const int WM_ERASEBKGND = 0x0014;
     private const int WM_PRINTCLIENT = 0x0318;
 
-    /// <summary>Mono gives no Win32 device context: its face is painted by the paint-over path below.</summary>
-    private static readonly bool Mono = System.Type.GetType("Mono.Runtime") != null;
-
     protected override void WndProc(ref Message m)
     {
         // Returning nonzero without erasing stops the background from being cleared before
@@ -149,7 +146,8 @@ class RoundCombo : ComboBox
         // When closed, BeginPaint and EndPaint mark the update region as painted, so the native
         // face is never drawn. EndPaint runs in finally so the region is validated even if
         // painting throws.
-        if (m.Msg == WM_PAINT && !DroppedDown && !Mono)
+        // Mono gives no Win32 device context: there the face is painted by the paint-over path below.
+        if (m.Msg == WM_PAINT && !DroppedDown && !Compat.Mono)
         {
             PAINTSTRUCT ps;
             BeginPaint(Handle, out ps);
@@ -160,7 +158,7 @@ class RoundCombo : ComboBox
         }
         // For WM_PRINTCLIENT, WParam carries the device context to print into, so the same face is
         // drawn there.
-        if (m.Msg == WM_PRINTCLIENT && !Mono)
+        if (m.Msg == WM_PRINTCLIENT && !Compat.Mono)
         {
             using (var gfx = Graphics.FromHdc(m.WParam))
             { PaintBuffered(gfx); m.Result = System.IntPtr.Zero; }

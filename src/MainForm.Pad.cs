@@ -11,8 +11,8 @@ internal partial class MainForm
 {
     /// <summary>The program's front window. Mono sets Form.ActiveForm only through a window manager,
     /// which a bare Xvfb display lacks; there the window holding the focus is the front one.</summary>
-    new static Form? ActiveForm => Form.ActiveForm ?? (Type.GetType("Mono.Runtime") is null ? null
-        : Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.ContainsFocus));
+    new static Form? ActiveForm => Form.ActiveForm ?? (Compat.Mono
+        ? Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.ContainsFocus) : null);
 
     /// <summary>The control the focus sits on, inside any nested container: the one the pad works.</summary>
     Control? PadFocus()
