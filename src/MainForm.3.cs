@@ -188,6 +188,8 @@ internal partial class MainForm : Form
         {
             box.ReadOnly = busy;
         }
+        // Home's Play follows the same busy marker.
+        RefreshHome();
     }
 
     private void Refresh_()

@@ -197,7 +197,8 @@ partial class MainForm : Form
                 // Contains is case-sensitive, so only upper-case "STICK_" file names skip the pad
                 // button.
                 padButtons[i] = new PadButton();
-                padButtons[i].PadChosen += (_, _) => controlsNote.Text = "Press Save controls to keep it.";
+                // The press that made the choice is not the window's: it waits for the buttons to be let go.
+                padButtons[i].PadChosen += (_, _) => { controlsNote.Text = "Press Save controls to keep it."; padArmed = false; };
             }
         }
         // Scans Actions in order, so rows appear in Actions order rather than in the order of the

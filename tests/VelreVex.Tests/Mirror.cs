@@ -31,7 +31,10 @@ static class Mirror
         {
             if (Up()) return;
             server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repository, "stubs", "mirror.py")}\"") { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch { } };
+            // The run's end: the tests' own AppDomain unloads, or without one the process exits.
+            EventHandler stop = (_, _) => { try { server.Kill(); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += stop;
+            AppDomain.CurrentDomain.ProcessExit += stop;
             for (var i = 0; i < 100 && !Up(); i++) Thread.Sleep(100);
         }
     }
@@ -40,9 +43,13 @@ static class Mirror
 /// <summary>The launcher run as its own process, as a parent or a user runs it.</summary>
 static class Launcher
 {
-    public static (int Code, string Out, string Error) Run(params string[] args)
+    public static (int Code, string Out, string Error) Run(params string[] args) =>
+        RunExe(Path.Combine(AppContext.BaseDirectory, "VelreVex.exe"), args);
+
+    /// <summary>A launcher exe elsewhere, such as the copy that a build leaves beside the game.</summary>
+    public static (int Code, string Out, string Error) RunExe(string exe, params string[] args)
     {
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppContext.BaseDirectory, "VelreVex.exe") }.Concat(args).Select(a => "'" + a + "'")))
+        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "'" + a + "'")))
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
         };

@@ -43,11 +43,15 @@ public class ProgramTests
         // Given as a user in that folder names them.
         var here = Environment.CurrentDirectory;
         Environment.CurrentDirectory = folder;
-        var (code, output, error) = Launcher.Run("--prepare", "--game", "violet.xci", "--update", "update.nsp", "--keys", "prod.keys", "--target", "target");
+        string[] prepare = ["--prepare", "--game", "violet.xci", "--update", "update.nsp", "--keys", "prod.keys", "--target", "target"];
+        var (code, output, error) = Launcher.Run(prepare);
         var played = Launcher.Run("--play", "--target", "target").Code;
+        // The launcher's copy beside the game is one file that runs on its own: its build reads JSON.
+        var copy = Launcher.RunExe(Path.Combine(target, "ValteRen-Launcher.exe"), prepare);
         Environment.CurrentDirectory = here;
 
         Assert.True(code == 0, error);
+        Assert.True(copy.Code == 0, copy.Error);
         Assert.Contains("progress 0.", output);
         Assert.Equal("progress 1.00 Ready", output.Trim().Split('\n').Last().Trim());
         foreach (var file in new[] { "build/game/valteren.exe", "build/launcher_version.txt", "launcher.log", "game/romfs/field/map.bin" })

@@ -126,8 +126,14 @@ public class SetupTests
             await Build(form);
             var stale = Path.Combine(Builder.Root(target), "python", "stale.txt");
             File.WriteAllText(stale, "");
+            // Home's Play is off while the build runs, and on again after it.
+            var (status, homePlay) = (Get<Label>(form, "status"), Get<Button>(form, "heroPlay"));
+            bool? playWhileBuilding = null;
+            status.TextChanged += (_, _) => { if (status.Text.StartsWith("Step ")) playWhileBuilding ??= homePlay.Enabled; };
             await Build(form, true);
-            Assert.StartsWith("Done!", Get<Label>(form, "status").Text);
+            Assert.False(playWhileBuilding);
+            Assert.True(homePlay.Enabled);
+            Assert.StartsWith("Done!", status.Text);
             Assert.True(!File.Exists(stale) && File.Exists(Path.Combine(Builder.Root(target), "python", "python.exe")));
         });
         Directory.Delete(folder, true);
