@@ -52,6 +52,8 @@ internal partial class MainForm : Form
             // stopped. Refresh_ and Cleanup read it as the busy marker.
             cancel = new CancellationTokenSource();
             SetBusy(true);
+            // Home's Play follows the same busy marker; at the end, Refresh_ redraws Home again.
+            RefreshHome();
             log.Clear();
             status.ForeColor = Theme.Muted;
             // The Status callback adds the elapsed suffix itself, so each status line carries
@@ -188,8 +190,6 @@ internal partial class MainForm : Form
         {
             box.ReadOnly = busy;
         }
-        // Home's Play follows the same busy marker.
-        RefreshHome();
     }
 
     private void Refresh_()
