@@ -7,8 +7,9 @@ namespace VelreVex;
 /// its short text alone, without the glyph.</summary>
 internal class Chip : Control
 {
+    private string glyph = "";
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public string Glyph { get; set; } = "";
+    public string Glyph { get => glyph; set { glyph = value; Fit(Compact); } }
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public bool Good { get; set; }
     /// <summary>The shortened word the compact bar shows alone.</summary>

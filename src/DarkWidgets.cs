@@ -233,6 +233,8 @@ class KeyButton : RoundButton
     /// lost.
     /// </summary>
     private bool waiting;
+    /// <summary>Set by a right press that a capture takes, so its release opens no menu.</summary>
+    private bool skipMenu;
     /// <summary>
     /// This is the name that "default" resolves to. It is shown on the button and in the menu's
     /// Default item.
@@ -280,6 +282,7 @@ class KeyButton : RoundButton
         };
         menu.Items.Add("Default (" + Pretty(defaultKey) + ")", null, (_, _) => Set("default"));
         menu.Items.Add("None", null, (_, _) => Set("none"));
+        menu.Opening += (_, e) => { e.Cancel = skipMenu; skipMenu = false; };
         ContextMenuStrip = menu;
         UpdateText();
     }
@@ -340,6 +343,7 @@ class KeyButton : RoundButton
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
+        skipMenu = waiting && e.Button == MouseButtons.Right;
         // While capturing, mouse buttons count as bindable keys too
         if (waiting)
         {

@@ -17,7 +17,9 @@ internal class Hero : Panel
 		try
 		{
 			using var stream = typeof(Hero).Assembly.GetManifestResourceStream("banner-" + edition + ".jpg");
-			image = stream is null ? null : new Bitmap(stream);
+			// A bitmap read from a stream needs that stream for its lifetime: the cache keeps a copy.
+			using var decoded = stream is null ? null : new Bitmap(stream);
+			image = decoded is null ? null : new Bitmap(decoded);
 		}
 		catch
 		{

@@ -279,7 +279,8 @@ partial class MainForm
                     ModMessage("A mod of that name is already in the mods folder.", error: true);
                     return;
                 }
-                ZipFile.ExtractToDirectory(dialog.FileName, folder);
+                try { ZipFile.ExtractToDirectory(dialog.FileName, folder); }
+                catch { if (Directory.Exists(folder)) Directory.Delete(folder, true); throw; }
                 // Many archives wrap everything in one folder - take the level that holds romfs.
                 string[] children = Directory.GetDirectories(folder);
                 string modRoot = !Directory.Exists(Path.Combine(folder, "romfs")) && children.Length == 1
@@ -388,7 +389,7 @@ partial class MainForm
             File.Move(temporary, ModFiltersFile, overwrite: true);
             return true;
         }
-        catch (IOException fault)
+        catch (Exception fault) when (fault is IOException or UnauthorizedAccessException)
         {
             ModMessage("Could not save the mod filters: " + fault.Message, error: true);
             return false;
@@ -400,7 +401,7 @@ partial class MainForm
         {
             File.WriteAllText(ModsFile, JsonSerializer.Serialize(mods, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch (Exception) { }
+        catch (Exception fault) { MessageBox.Show(this, "Could not save the mod list: " + fault.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
     void ModMessage(string text, bool error = false)
     {
@@ -428,6 +429,7 @@ partial class MainForm
     void RenderMods()
     {
         modList.SuspendLayout();
+        foreach (Control old in modList.Controls.Cast<Control>().Where(c => c != modEmpty).ToList()) old.Dispose();
         modList.Controls.Clear();
         bool ready = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
         foreach (Button button in new[] { addModFolder, addModZip, openMods }) button.Enabled = ready && !modsBusy;

@@ -478,9 +478,10 @@ partial class MainForm : Form
         {
             if (!loadingGame && Value(frameGen) != "0")
             {
-                // Frame generation goes with DLSS: set anti-aliasing and the upscaler to match first.
-                Select(antiAliasing, "1", "0");
+                // Frame generation goes with DLSS: set the upscaler and anti-aliasing to match first,
+                // the upscaler first, so that leaving fsr2 or fsr3 does not switch frame generation off.
                 Select(upscaler, "dlss", "fsr");
+                Select(antiAliasing, "1", "0");
             }
             FgStatus();
         };

@@ -157,7 +157,8 @@ internal partial class MainForm : Form
         {
             // The removal runs off the UI thread so the window keeps painting; an exception it
             // throws comes back at the await and is caught below.
-            await Task.Run(() => Builder.CleanupBuildFiles(targetBox.Text));
+            string target = targetBox.Text;
+            await Task.Run(() => Builder.CleanupBuildFiles(target));
             status.Text = "Build-only files removed. The game, saves, and settings were kept.";
             status.ForeColor = Theme.Text;
         }

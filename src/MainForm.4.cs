@@ -137,7 +137,8 @@ internal partial class MainForm : Form
                     ModMessage("A mod of that name is already in the mods folder.", true);
                     return;
                 }
-                ZipFile.ExtractToDirectory(dialog.FileName, destination);
+                try { ZipFile.ExtractToDirectory(dialog.FileName, destination); }
+                catch { if (Directory.Exists(destination)) Directory.Delete(destination, true); throw; }
                 // Many archives hold one top-level folder with the mod: use it as the mod's folder then.
                 string[] kids = Directory.GetDirectories(destination);
                 // The single subfolder is used only when there is no romfs at the top and exactly
@@ -147,8 +148,8 @@ internal partial class MainForm : Form
             }
             catch (Exception exception)
             {
-                // Extraction and file-system errors end up here with the folder possibly left
-                // half-filled; the message names the cause.
+                // Extraction and file-system errors end up here (a half-unpacked folder is removed
+                // first); the message names the cause.
                 ModMessage("Could not unpack it: " + exception.Message, true);
             }
         };
@@ -301,9 +302,9 @@ internal partial class MainForm : Form
             File.Move(temp, ModFiltersFile, overwrite: true);
             return true;
         }
-        catch (IOException exception)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            // Only IOException is reported here, shown as an error on the page.
+            // A failed or denied write is reported here, shown as an error on the page.
             ModMessage("Could not save the mod filters: " + exception.Message, true);
             return false;
         }
@@ -311,10 +312,10 @@ internal partial class MainForm : Form
 
     void SaveMods()
     {
-        // Any failure to write mods.json is ignored, so the list on screen can differ from the
-        // file until the next successful save.
+        // A failure to write mods.json is shown in a message box (the page's note is rewritten by the
+        // run that follows); the list on screen then differs from the file until the next successful save.
         try { File.WriteAllText(ModsFile, JsonSerializer.Serialize(mods, new JsonSerializerOptions { WriteIndented = true })); }
-        catch { }
+        catch (Exception exception) { MessageBox.Show(this, "Could not save the mod list: " + exception.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
     void ModMessage(string text, bool error = false)
@@ -353,9 +354,11 @@ internal partial class MainForm : Form
 
     void RenderMods()
     {
-        // All rows are rebuilt on every call, and layout is suspended so the list is not relaid
-        // once per added row.
+        // All rows are rebuilt on every call (the old ones disposed), and layout is suspended so
+        // the list is not relaid once per added row.
         modList.SuspendLayout();
+        foreach (Control old in modList.Controls.Cast<Control>().Where(c => c != modEmpty).ToList())
+            old.Dispose();
         modList.Controls.Clear();
         // Mods live in the game folder, so every control on the page is disabled until the game
         // executable exists, and also while ApplyMods runs.

@@ -311,8 +311,9 @@ internal partial class MainForm : Form
     {
         if (!loadingGame && Value(frameGen) != "0")
         {
-            Select(antiAliasing, "1", "0");
+            // The upscaler first: leaving fsr2 or fsr3 through anti-aliasing would turn frame generation off.
             Select(upscaler, "dlss", "fsr");
+            Select(antiAliasing, "1", "0");
         }
         FgStatus();
     }

@@ -241,8 +241,8 @@ partial class MainForm : Form
     {
       if (!loadingGame && Value(frameGen) != "0")
       {
-        Select(antiAliasing, "1", "0");
         Select(upscaler, "dlss", "fsr");
+        Select(antiAliasing, "1", "0");
       }
       FgStatus();
     };

@@ -26,6 +26,7 @@ internal class TeamCard : Control
         {
             Icon?.Dispose();
             Icon = null;
+            Font.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -47,6 +47,12 @@ public class ModsTests
         Get<CheckBox>(form, "modBntxOnly").Checked = true;
         Pump(form);
         Assert.Contains("0 replacement files selected from 1 mod; 1 over the size limit, 1 non-BNTX", Get<Label>(form, "modNote").Text);
+        // A filters file that cannot be written is reported on the page.
+        var blocked = Directory.CreateDirectory(Path.Combine(root, "build", "mod_filters.json.tmp"));
+        Get<CheckBox>(form, "modBntxOnly").Checked = false;
+        Pump(form);
+        Assert.StartsWith("Could not save the mod filters:", Get<Label>(form, "modNote").Text);
+        blocked.Delete();
         typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Get<FlowLayoutPanel>(form, "modList").Controls[0].Controls.OfType<Button>().Single(), [EventArgs.Empty]);
         Pump(form);

@@ -89,6 +89,17 @@ public class SettingsTests
         Assert.Equal(dlssRows, Field<Button>(form, "addStreamline").Visible);
     }
 
+    [Theory]
+    [InlineData("fsr2")]
+    [InlineData("fsr3")]
+    public void FrameGenerationPickedAfterAnAmdUpscalerStaysOn(string upscaler)
+    {
+        using var form = Open(Target(""), shown: true);
+        Pick(form, "upscaler", upscaler);
+        Pick(form, "frameGen", "2");
+        Assert.Equal(("2", "dlss", "1"), (Value(form, "frameGen"), Value(form, "upscaler"), Value(form, "antiAliasing")));
+    }
+
     [Fact]
     public void PresetsFillTheirBoxes()
     {
