@@ -152,8 +152,8 @@ internal class Builder
                 case "STEP" when parts.Length >= 4: // a setup step started
                 {
                     int total = Math.Max(1, plan.Sum(s => Steps.GetValueOrDefault(s).weight));
-                    int done0 = plan.TakeWhile(s => s != parts[3]).Sum(s => Steps.GetValueOrDefault(s).weight);
-                    pct = SetupShare + done0 * (100 - SetupShare) / total;
+                    int before = plan.TakeWhile(s => s != parts[3]).Sum(s => Steps.GetValueOrDefault(s).weight);
+                    pct = SetupShare + before * (100 - SetupShare) / total;
                     share = Steps.GetValueOrDefault(parts[3]).weight * (100 - SetupShare) / total;
                     Status?.Invoke($"Step {parts[1]} of {parts[2]}: " +
                         (Steps.TryGetValue(parts[3], out var step) ? step.label : parts[3]));
@@ -161,8 +161,8 @@ internal class Builder
                     L(line);
                     break;
                 }
-                case "PERCENT" when parts.Length >= 2 && int.TryParse(parts[^1], out var p2):
-                    Percent?.Invoke(pct + share * Math.Clamp(p2, 0, 100) / 100);
+                case "PERCENT" when parts.Length >= 2 && int.TryParse(parts[^1], out var stepPercent):
+                    Percent?.Invoke(pct + share * Math.Clamp(stepPercent, 0, 100) / 100);
                     break; // PERCENT is the tools' private protocol: not written to the log
                 case "LOG": L(line.Length > 4 ? line[4..] : ""); break;
                 case "DONE": done = line[5..]; L(line); break;

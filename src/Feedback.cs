@@ -13,13 +13,13 @@ internal static class Feedback
 
 	/// Past this length of URL, the report rides the clipboard instead.
 	private const int UrlLimit = 2000;
-	public record System_(string Cpu, string Gpu, string Ram, string Windows);
+	public record SystemInfo(string Cpu, string Gpu, string Ram, string Windows);
 
 	[DllImport("kernel32.dll")]
 	private static extern bool GlobalMemoryStatusEx(ref MemoryStatus s);
 
 	/// The processor, the graphics chip, the memory and Windows's edition, never fatal.
-	public static async Task<System_> Detect()
+	public static async Task<SystemInfo> Detect()
 	{
 		var cpu = "";
 		var gpu = "";
