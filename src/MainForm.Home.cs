@@ -19,13 +19,13 @@ partial class MainForm : Form
     /// </summary>
     void RefreshHome()
     {
-        string game = targetBox.Text;
+        string target = targetBox.Text;
         // The empty-text check means Builder.Exe is never asked about an empty target; with no
         // target chosen, the page shows the not-built state.
-        bool built = game != "" && File.Exists(Builder.Exe(game));
+        bool built = target != "" && File.Exists(Builder.Exe(target));
         // The DLC check runs only after the build is found, so an unbuilt target always counts as
         // having no DLC.
-        bool dlc = built && Builder.HasDlc(game);
+        bool dlc = built && Builder.HasDlc(target);
 
         sidebarLogo.Edition = built ? Theme.Current.Name : "neutral";
         sidebarLogo.Invalidate();
@@ -465,7 +465,7 @@ partial class MainForm : Form
         details.CheckedChanged += (_, _) => log.Visible = details.Checked;
         // Every edit of the target path refreshes the window, so the home state follows the folder
         // as it is typed.
-        targetBox.TextChanged += (_, _) => Refresh_();
+        targetBox.TextChanged += (_, _) => RefreshState();
         sharpness.ValueChanged += (_, _) => sharpnessValue.Text = sharpness.Value.ToString();
         saveSettings.Click += (_, _) => SaveGameSettings();
         applyPerformancePreset.Click += (_, _) => ApplyPerformancePreset();
@@ -546,9 +546,9 @@ partial class MainForm : Form
         StartPad();
         Load += async (_, _) =>
         {
-            // Settings load before Refresh_, so the refresh sees the restored target folder.
+            // Settings load before RefreshState, so the refresh sees the restored target folder.
             LoadSettings();
-            Refresh_();
+            RefreshState();
             bool built = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
             // A known start tab other than Setup opens directly; otherwise the page follows the
             // build state. For example, tab "Mods" opens Mods, while "Setup" or an unknown tab

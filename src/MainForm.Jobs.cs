@@ -2,7 +2,7 @@
  * Builds the game from the chosen inputs, frees build-only space, starts the game, edits its
  * valteren.ini, fetches optional graphics runtimes, and checks for and installs launcher updates. A
  * non-null `cancel` is the busy marker: Build sets it for the length of a run, and SetBusy,
- * Refresh_ and Cleanup read it to decide which actions are allowed. Every handler derives the
+ * RefreshState and Cleanup read it to decide which actions are allowed. Every handler derives the
  * game's paths from targetBox.Text through Builder, so whether the built executable exists decides
  * if Play, Repair, cleanup and the settings editor are offered. LoadGameSettings fills the
  * controls from the ini and SaveGameSettings merges them back, testing each value against the same
@@ -49,10 +49,10 @@ internal partial class MainForm : Form
             Stamp();
             elapsedTimer.Start();
             // Cancel stays non-null until the run ends, whether it succeeded, failed or was
-            // stopped. Refresh_ and Cleanup read it as the busy marker.
+            // stopped. RefreshState and Cleanup read it as the busy marker.
             cancel = new CancellationTokenSource();
             SetBusy(true);
-            // Home's Play follows the same busy marker; at the end, Refresh_ redraws Home again.
+            // Home's Play follows the same busy marker; at the end, RefreshState redraws Home again.
             RefreshHome();
             log.Clear();
             status.ForeColor = Theme.Muted;
@@ -94,12 +94,12 @@ internal partial class MainForm : Form
                 elapsedWatch.Stop();
                 Stamp();
             }
-            // Cancel is cleared before SetBusy and Refresh_ run, so both see the launcher as idle.
+            // Cancel is cleared before SetBusy and RefreshState run, so both see the launcher as idle.
             cancel = null;
             SetBusy(false);
-            // Refresh_ checks again whether the executable exists, so a fresh build enables Play
+            // RefreshState checks again whether the executable exists, so a fresh build enables Play
             // and Repair and renames Build to Rebuild.
-            Refresh_();
+            RefreshState();
             if (error == null)
             {
                 // Only a run with no error is recorded as built.
@@ -171,9 +171,9 @@ internal partial class MainForm : Form
         finally
         {
             cleanupCard.Enabled = true;
-            // Both outcomes leave the status in a colour other than muted, so Refresh_ keeps the
+            // Both outcomes leave the status in a colour other than muted, so RefreshState keeps the
             // result message instead of replacing it with its idle hint.
-            Refresh_();
+            RefreshState();
         }
     }
 
@@ -193,7 +193,7 @@ internal partial class MainForm : Form
         }
     }
 
-    private void Refresh_()
+    private void RefreshState()
     {
         // An empty target counts as not built without asking Builder.Exe.
         var built = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
@@ -764,9 +764,9 @@ internal partial class MainForm : Form
     {
         // The running executable's path, or a default name in the base directory, identifies this
         // launcher's own settings profile.
-        var createNewProfile = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory,
+        var launcher = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory,
             "ValteRen-Launcher.exe");
-        var profile = LauncherSettingsProfile.Create(createNewProfile, LegacySettingsDirectory);
+        var profile = LauncherSettingsProfile.Create(launcher, LegacySettingsDirectory);
         // The user is asked only when the profile needs a choice and this is not a design check;
         // No, a fresh per-launcher file, is the default button.
         if (profile.NeedsChoice && !Program.DesignCheck)

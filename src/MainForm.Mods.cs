@@ -362,11 +362,11 @@ internal partial class MainForm : Form
         modList.Controls.Clear();
         // Mods live in the game folder, so every control on the page is disabled until the game
         // executable exists, and also while ApplyMods runs.
-        bool buildready = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
+        bool built = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
         foreach (Button b in new[] { addModFolder, addModZip, openMods })
-            b.Enabled = buildready && !modsBusy;
-        modMaxSize.Enabled = modBntxOnly.Enabled = buildready && !modsBusy;
-        if (!buildready)
+            b.Enabled = built && !modsBusy;
+        modMaxSize.Enabled = modBntxOnly.Enabled = built && !modsBusy;
+        if (!built)
             ModMessage("Build the game first: mods belong to its folder.");
         if (mods.Count == 0)
             modList.Controls.Add(modEmpty);
@@ -404,11 +404,11 @@ internal partial class MainForm : Form
             // Rows never shrink below 92 pixels; a longer status makes the row taller to fit the
             // folder line and a 14-pixel bottom margin.
             row.Height = Math.Max(92, folder.Bottom + folder.Font.Height + 14);
-            Toggle enable = new() { On = entry.Enabled, Location = new(row.Width - 200, 29), Enabled = buildready && !modsBusy,
+            Toggle enable = new() { On = entry.Enabled, Location = new(row.Width - 200, 29), Enabled = built && !modsBusy,
                 AccessibleName = "Enable " + name };
             Button remove = Theme.Button("Remove");
             remove.Location = new(row.Width - 116, 25);
-            remove.Enabled = buildready && !modsBusy;
+            remove.Enabled = built && !modsBusy;
             remove.AccessibleName = "Remove " + name + " from the list";
             // The entry object is captured, so switching it on or off changes that list item
             // directly, saves the list and reapplies it.
@@ -472,22 +472,21 @@ internal partial class MainForm : Form
                 ModMessage("Checking " + ModInfo(entry.Path).Name + " against your game …");
                 // Each unchecked mod is run alone so the summary holds exactly one result, which
                 // is required below.
-                ModRunResult? checked_ = await RunModFiles(python, root,
+                ModRunResult? check = await RunModFiles(python, root,
                     [entry.Path], Path.Combine(root, "build", "mod_check.txt"));
-                if (checked_ is { Mods.Count: 1 })
+                if (check is { Mods.Count: 1 })
                 {
                     // ModEntry is a class (its members are assigned through a foreach variable in
                     // FollowIni), so these assignments update the entry in the mods list.
-                    ModEntry m = entry;
-                    m.Replaces = checked_.Mods[0].Replaces;
-                    m.Adds = checked_.Mods[0].Adds;
-                    m.Unpacked = checked_.Mods[0].Unpacked;
-                    m.Code = checked_.Mods[0].Code;
-                    m.Analysed = true;
+                    entry.Replaces = check.Mods[0].Replaces;
+                    entry.Adds = check.Mods[0].Adds;
+                    entry.Unpacked = check.Mods[0].Unpacked;
+                    entry.Code = check.Mods[0].Code;
+                    entry.Analysed = true;
                 }
                 // A check that matched no game file counts as analysed anyway and is only
                 // reported, so it is not checked again.
-                if (checked_ is { Mods.Count: 1 } && checked_.Mods[0].Replaces == 0)
+                if (check is { Mods.Count: 1 } && check.Mods[0].Replaces == 0)
                     ModMessage(ModInfo(entry.Path).Name + ": none of its files is a file of your game (another game or version?).", true);
             }
             // Enabled mods whose folders have disappeared are left out instead of failing the run.

@@ -232,7 +232,7 @@ partial class MainForm : Form
     cancelButton.Enabled = false;
     playButton.Click += (_, _) => Play();
     details.CheckedChanged += (_, _) => log.Visible = details.Checked;
-    targetBox.TextChanged += (_, _) => Refresh_();
+    targetBox.TextChanged += (_, _) => RefreshState();
     sharpness.ValueChanged += (_, _) => sharpnessValue.Text = sharpness.Value.ToString();
     saveSettings.Click += (_, _) => SaveGameSettings();
     addDlss.Click += async (_, _) => await DownloadDlss();
@@ -283,7 +283,7 @@ partial class MainForm : Form
     Load += async (_, _) =>
     {
       LoadSettings();
-      Refresh_();
+      RefreshState();
       var built = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
       Show(pages.ContainsKey(startTab) && startTab != "Setup" ? startTab : built ? "Home" : "Setup");
       var builtWith = built ? Builder.BuiltWith(targetBox.Text) : "";

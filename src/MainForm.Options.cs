@@ -21,7 +21,7 @@ internal partial class MainForm : Form
     /// in KeyNames. KeyGroup finds an entry by key and uses the same index into keyButtons and
     /// padButtons, so this order must stay aligned with those arrays.
     /// </summary>
-    static readonly (string file, string label, string board)[] Actions =
+    static readonly (string file, string label, string defaultKey)[] Actions =
     {
         ("LSTICK_UP", "Move forward", "w"), ("LSTICK_LEFT", "Move left", "a"),
         ("LSTICK_DOWN", "Move back", "s"), ("LSTICK_RIGHT", "Move right", "d"),
@@ -183,7 +183,7 @@ internal partial class MainForm : Form
     /// 0 keeps the original size while off turns sun shadows off, so this value is not purely
     /// numeric.
     /// </summary>
-    static readonly (string, string)[] ShadowReses =
+    static readonly (string, string)[] ShadowResolutions =
     {
         ("0", "Original (1024×1024)"), ("2048", "x2 (2048×2048)"), ("3072", "x3 (3072×3072)"),
         ("4096", "x4 (4096×4096)"), ("off", "Disabled (no sun shadows)")
@@ -289,7 +289,7 @@ internal partial class MainForm : Form
 
     void DetailsChanged(object sender, EventArgs e) { log.Visible = details.Checked; }
 
-    void InputChanged(object sender, EventArgs e) { Refresh_(); }
+    void InputChanged(object sender, EventArgs e) { RefreshState(); }
 
     void SharpnessChanged(object sender, EventArgs e) { sharpnessValue.Text = sharpness.Value.ToString(); }
 
@@ -384,7 +384,7 @@ internal partial class MainForm : Form
     async void FormLoaded(object sender, EventArgs e)
     {
         LoadSettings();
-        Refresh_();
+        RefreshState();
         bool hasGame = targetBox.Text != "" && File.Exists(Builder.Exe(targetBox.Text));
         // A saved tab is used when it names a known page other than Setup. Otherwise Home opens
         // when the built game executable exists, and Setup opens when it does not.
@@ -422,15 +422,15 @@ internal partial class MainForm : Form
     /// the key is absent, the value is empty, or the value came from a source other than profile or
     /// default.
     /// </summary>
-    static void Fill(ComboBox c, string key, string fallback, ref GameProfile a)
+    static void Fill(ComboBox combo, string key, string fallback, ref GameProfile profile)
     {
-        if (!c.Enabled || !a.map.TryGetValue(key, out var x) || x.Value == "" || (x.From != "profile" && x.From != "default")) { return; }
+        if (!combo.Enabled || !profile.map.TryGetValue(key, out var entry) || entry.Value == "" || (entry.From != "profile" && entry.From != "default")) { return; }
         // The Tag must hold the box's value and label array, or the cast throws.
-        var values = (ValueTuple<string, string>[])c.Tag; int match = FindOptionIndex(values, x.Value);
+        var values = ((string, string)[])combo.Tag; int match = FindOptionIndex(values, entry.Value);
         // An unlisted value is added as a custom option with a label built from it, and the box is
         // refilled so the new last entry can be selected.
-        if (match < 0) { string custom = x.Value.Trim(); values = values.Append((custom, custom.Replace("x", " × "))).ToArray(); Fill(c, values); match = values.Length - 1; }
-        Select(c, values[match].Item1, fallback);
+        if (match < 0) { string custom = entry.Value.Trim(); values = values.Append((custom, custom.Replace("x", " × "))).ToArray(); Fill(combo, values); match = values.Length - 1; }
+        Select(combo, values[match].Item1, fallback);
     }
 
     private partial record Saved(string Base, string Update, string Dlc, string Keys, string Target, string Colour, string Firmware = null);

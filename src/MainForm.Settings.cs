@@ -37,7 +37,7 @@ partial class MainForm
         Fill(pokemonDetail, PokemonDetails);
         Fill(ao, LightingLevels);
         Fill(indirectLight, LightingLevels);
-        Fill(shadowRes, ShadowReses);
+        Fill(shadowRes, ShadowResolutions);
         Fill(stutter, Stutters);
         Fill(runAhead, RunAheads);
         Fill(performancePreset, PerformancePresets.Names.Select(n => (n, n)).ToArray());

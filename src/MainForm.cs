@@ -189,7 +189,7 @@ partial class MainForm : Form
         // Every action gets a key button; a change only updates the note.
         for (var i = 0; i < Actions.Length; i++)
         {
-            keyButtons[i] = new KeyButton(Actions[i].board);
+            keyButtons[i] = new KeyButton(Actions[i].defaultKey);
             keyButtons[i].KeyChosen += (_, _) => controlsNote.Text = "Press Save controls to keep it.";
             // The sticks have only a keyboard side
             if (!Actions[i].file.Contains("STICK_"))
