@@ -109,7 +109,7 @@ internal class Builder
 
         Percent?.Invoke(2);
         var python = await SetupPython(root, repair, L, cancel);
-        Percent?.Invoke(5);
+        Percent?.Invoke(SetupShare);
 
         // Running setup_build.py is the whole build: its status lines drive the progress
         // bar, every other line goes to the log.

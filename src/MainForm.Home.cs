@@ -396,7 +396,7 @@ partial class MainForm : Form
             BackColor = Theme.Field,
             ForeColor = Theme.Text,
             BorderStyle = BorderStyle.None,
-            MaxLength = 5000,
+            MaxLength = Feedback.ReportLimit,
             Font = new Font("Segoe UI", 10f),
             PlaceholderText = "How does it run? What went wrong? Where? Logs are welcome.",
         };

@@ -641,9 +641,9 @@ internal partial class MainForm : Form
             padArmed = false;
             return;
         }
-        // & binds before |, so only the button bits in 0x7310 are kept and then combined with the
-        // direction bits.
-        ushort held = (ushort)(Pad.Directions(state) | state.buttons & 0x7310);
+        // & binds before |, so only the Start, L, R, A, B and X bits are kept and then combined with
+        // the direction bits.
+        ushort held = (ushort)(Pad.Directions(state) | state.buttons & (Pad.Start | Pad.L | Pad.R | Pad.A | Pad.B | Pad.X));
         if (!padArmed)
         {
             // Until everything is released once, input only updates the held state; the first poll
@@ -655,7 +655,7 @@ internal partial class MainForm : Form
         // A press is a bit set now that was not set at the previous poll.
         ushort pressed = (ushort)(held & ~padHeld);
         long now = Environment.TickCount64;
-        ushort directions = (ushort)(held & 0xF);
+        ushort directions = (ushort)(held & (Pad.Up | Pad.Down | Pad.Left | Pad.Right));
         // The low four bits are treated as directions: a held direction repeats every 130 ms after
         // a 400 ms first delay. A push at 1000 schedules 1400; still held, it fires again at or
         // after 1400, then at or after 1530.
@@ -664,7 +664,7 @@ internal partial class MainForm : Form
             pressed |= directions;
             padRepeatAt = now + 130;
         }
-        else if ((pressed & 0xF) != 0)
+        else if ((pressed & (Pad.Up | Pad.Down | Pad.Left | Pad.Right)) != 0)
             padRepeatAt = now + 400;
         // Stored after the press and repeat checks, since both compare against the previous poll.
         padHeld = held;
@@ -673,7 +673,7 @@ internal partial class MainForm : Form
             return; // mid-capture: everything on the pad is about to be the new button
         if (focused is KeyButton binding && binding.Capturing)
         {
-            if ((pressed & 0x2000) != 0)
+            if ((pressed & Pad.B) != 0)
                 binding.CancelCapture();
             return; // keys can not be bound while the pad is in charge: B leaves the capture
         }
@@ -695,16 +695,16 @@ internal partial class MainForm : Form
         // A menu that was closed some other way is dropped, so later presses are not sent to it.
         if (padMenu != null)
             padMenu = null;
-        if ((pressed & 0x300) != 0)
+        if ((pressed & (Pad.L | Pad.R)) != 0)
         {
-            // Bit 0x200 moves forward, otherwise backward; adding the count keeps the index
+            // R moves forward, otherwise backward; adding the count keeps the index
             // positive, so with five tabs going back from index 0 gives (0 - 1 + 5) % 5 = 4, the
             // last tab.
-            Show(padTabs[(padIndex + ((pressed & 0x200) != 0 ? 1 : -1) + padTabs.Count) % padTabs.Count]);
+            Show(padTabs[(padIndex + ((pressed & Pad.R) != 0 ? 1 : -1) + padTabs.Count) % padTabs.Count]);
             return;
         }
-        // Bit 0x10 starts the game only when the play button is enabled and nothing is running.
-        if ((pressed & 0x0010) != 0 && playButton.Enabled && cancel == null)
+        // Start starts the game only when the play button is enabled and nothing is running.
+        if ((pressed & Pad.Start) != 0 && playButton.Enabled && cancel == null)
         {
             Play();
             return;

@@ -104,7 +104,7 @@ internal partial class MainForm
             slider.Value = Math.Clamp(slider.Value + step * slider.SmallChange, slider.Minimum, slider.Maximum);
             return;
         }
-        ushort direction = (ushort)(pressed & 0xF);
+        ushort direction = (ushort)(pressed & (Pad.Up | Pad.Down | Pad.Left | Pad.Right));
         if (direction != 0)
             PadFocusOn(page, PadNext(focus, controls, direction));
     }
