@@ -9,14 +9,12 @@
  * held directions, and gives control back to the mouse on a real click.
  */
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.Text.Json;
-using Timer = System.Windows.Forms.Timer;
 
 namespace VelreVex;
 
-/// <summary>The launcher window: sidebar, five pages, and the run state.</summary>
+/// <summary>The launcher window: sidebar, its pages, and the run state.</summary>
 internal partial class MainForm : Form
 {
     /// <summary>

@@ -433,5 +433,5 @@ internal partial class MainForm : Form
         Select(combo, values[match].Item1, fallback);
     }
 
-    private partial record Saved(string Base, string Update, string Dlc, string Keys, string Target, string Colour, string Firmware = null);
+    private record Saved(string Base, string Update, string Dlc, string Keys, string Target, string Colour, string Firmware = null);
 }

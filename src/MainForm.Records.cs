@@ -2,19 +2,10 @@
  * Holds the records that carry a mod run's per-mod counts and a backup folder, which lists itself
  * by its main file's write time.
  */
-using VelreVex;
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace VelreVex;
 
 partial class MainForm : Form
 {
-    private partial record Saved;
     record ModResult(int Replaces, int Adds, int Unpacked, bool Code);
     record ModRunResult(List<ModResult> Mods, int Listed, int SizeSkipped, int TypeSkipped);
     record BackupItem(string Dir)

@@ -35,10 +35,10 @@ partial class MainForm : Form
     readonly Label heroText;
     readonly FlowLayoutPanel heroChips;
     readonly Button heroPlay, heroFolder, heroSetup;
-
-    // Settings
     readonly FlowLayoutPanel teamRow;
     readonly Label teamTitle;
+
+    // Setup
     readonly TextBox baseBox, updateBox, dlcBox, keysBox, targetBox, firmwareBox;
     readonly Button buildButton, repairButton, cancelButton, cleanupButton, playButton;
     readonly Bar progress;
