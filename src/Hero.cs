@@ -118,10 +118,10 @@ internal class Hero : Panel
 				PaintViolet(g, area, p);
 		}
 		// A fade darkest on the left, where body text sits.
-		using (var torch = new LinearGradientBrush(area, Theme.Alpha(p.Back, 125), Theme.Alpha(p.Back, 0), 0f))
+		using (var fade = new LinearGradientBrush(area, Theme.Alpha(p.Back, 125), Theme.Alpha(p.Back, 0), 0f))
 		{
-			torch.Blend = new Blend { Positions = [0f, 0.45f, 1f], Factors = [0f, 0.55f, 1f] };
-			g.FillRectangle(torch, area);
+			fade.Blend = new Blend { Positions = [0f, 0.45f, 1f], Factors = [0f, 0.55f, 1f] };
+			g.FillRectangle(fade, area);
 		}
 		g.Restore(backdrop);
 		Logo(p.Name == "neutral" ? "scarlet" : p.Name, new(p.Name == "violet" ? Width - 312 : 28, 26, 284, 154));
